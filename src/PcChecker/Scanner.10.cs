@@ -1,0 +1,50 @@
+using System.Buffers;
+using System.IO;
+using System.Management;
+using Microsoft.Win32;
+using Microsoft.Win32.SafeHandles;
+
+namespace PcChecker;
+
+public partial class Scanner
+{
+    /// <summary>
+    /// Arrival and Removal are nullable because a device record may lack either time.
+    /// </summary>
+    private record DeviceRec(string Id, string Name, DateTime? Arrival, DateTime? Removal);
+    private record KwHit(string Name, string Severity);
+
+    // Scan-Schritt mit Gruppe und Gewichtung fuer die Fortschrittsanzeige.
+    private sealed record Stage(int Group, int Weight, string Label, string Name, Action Act);
+
+    private sealed class UsnVolume
+    {
+        public SafeFileHandle? Handle;
+        public string Drive = "";
+        /// <summary>
+        /// Keyed by file reference; each entry keeps the name and parent reference, so a full path
+        /// is rebuilt by walking parents up to the root.
+        /// </summary>
+        public readonly Dictionary<long, (string name, long parent)> Dirs = new();
+        /// <summary>
+        /// Caches already rebuilt paths per reference so shared parent chains are walked once.
+        /// </summary>
+        public readonly Dictionary<long, string> Resolved = new();
+        public readonly Dictionary<long, (string path, long usn, DateTime ts)> PendingOld = new();
+    }
+
+    /// <summary>
+    /// TimeDateStamp is kept as the raw header value, not converted to a DateTime.
+    /// </summary>
+    private sealed record PeInfo(uint TimeDateStamp, uint SizeOfImage, string[] SectionNames);
+    private sealed record PrefetchRec(string ExeName, List<DateTime> RunTimes, string? Path);
+    private sealed class ProgramAgg { public string Name = ""; public string? Path; public List<(DateTime ts, string vol)> Runs = new(); }
+
+    // RPF-Archiv-Index: Name, Offset/CompSize/Size, Enc-Marker
+    private sealed record RpfEntry(string Name, bool IsDir, bool Resource, long Offset, int CompSize, int Size, uint Enc);
+
+    // SMBIOS: BIOS/Board/System-Vendor-Strings
+    private sealed record Smbios(string BiosVendor, string BiosVersion, string SysManufacturer,
+        string SysProduct, string SysSerial, string SysUuid, string BoardManufacturer,
+        string BoardProduct, string BoardSerial);
+}
