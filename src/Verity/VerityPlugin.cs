@@ -193,7 +193,7 @@ namespace Verity
         private void OnDestroy()
         {
             SceneManager.sceneLoaded -= OnSceneLoaded;
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -311,7 +311,7 @@ namespace Verity.Voice
             // The tip is skipped when a Vosk fallback exists, since the request has already been
             // heard.
             if (_state == State.Armed && string.IsNullOrWhiteSpace(_voskFallback))
-                ChatBridge.ShowLocalTip("Verity", "Listening...", persistent: false);
+                ChatBridge.ShowLocalTip("Verity", "Listening...", isWarning: false);
         }
 
         public void OnSessionDenied(string reason)

@@ -1,0 +1,40 @@
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using LethalConfig;
+using LethalConfig.ConfigItems;
+using UnityEngine;
+using Verity.Entity;
+using Verity.Networking;
+using Verity.Ollama;
+using Xunit;
+
+namespace Verity.Tests
+{
+    public class PluginLoadTests
+    {
+        [Fact]
+        public void LoadingThePluginBindsRegistersAndSpawnsVerityInTheShipWithTheHappyFace()
+        {
+            Game.Start();
+
+            string[] settings = File.ReadAllLines(Game.ConfigPath).Where(l => !l.StartsWith("#") && l.Contains(" = ")).ToArray();
+            Assert.Equal(9, settings.Length);
+            Assert.Contains($"Port = {Game.OllamaPort}", settings);
+            Assert.Equal(11, LethalConfigManager.Items.OfType<GenericButtonConfigItem>().Count());
+            Assert.Equal(9, LethalConfigManager.Items.Count(i => !(i is GenericButtonConfigItem)));
+            Assert.True(VerityNet.IsInitialized);
+
+            var conversation = (ConversationStore)typeof(OllamaPipelineHost).GetField("_conversation", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(OllamaPipelineHost.Instance)!;
+            Assert.Contains("[[KILL: <username>]]", conversation.Messages[0].Content);
+
+            Assert.NotNull(VerityNetworkManager.Instance);
+            VerityEntity body = VerityEntity.Instance;
+            Assert.NotNull(body);
+            Assert.Equal("HangarShip", body.transform.parent!.name);
+            Texture happy = (Texture)typeof(VerityEntity).GetField("_happyTex", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(body)!;
+            Assert.Same(happy, body.GetComponent<MeshRenderer>().material.mainTexture);
+            Assert.Equal(256, happy.width);
+        }
+    }
+}
