@@ -14,6 +14,7 @@ using LethalConfig.ConfigItems;
 using Unity.Netcode;
 using UnityEngine;
 using Verity;
+using Verity.Entity;
 
 const float FrameSeconds = 1f / 30f;
 
@@ -25,6 +26,7 @@ ShipLevel.Load("Player");
 EngineLoop.RunFrame(FrameSeconds);
 NetworkManager.Singleton.StartHost();
 
+Texture? happyFace = null, shownFace = null;
 ConcurrentQueue<string?> lines = new ConcurrentQueue<string?>();
 new Thread(() => { string? line; do { line = Console.ReadLine(); lines.Enqueue(line); } while (line != null); }) { IsBackground = true }.Start();
 
@@ -37,6 +39,12 @@ while (true)
         Command(line.Trim());
     }
     EngineLoop.RunFrame(FrameSeconds);
+    // What a player would see on her body: the face set when she spawned is the happy one.
+    Texture? face = VerityEntity.Instance != null ? VerityEntity.Instance.GetComponent<MeshRenderer>().material.mainTexture : null;
+    happyFace ??= face;
+    if (face != shownFace && face != null)
+        Console.WriteLine("[Screen] Verity shows her " + (face == happyFace ? "happy" : "mad") + " face.");
+    shownFace = face;
     Thread.Sleep((int)(FrameSeconds * 1000));
 }
 
