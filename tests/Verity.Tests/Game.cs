@@ -8,6 +8,9 @@ using OllamaStandIn;
 using Unity.Netcode;
 using UnityEngine;
 using Verity;
+using Verity.Audio;
+using Verity.Networking;
+using Verity.Ollama;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -40,8 +43,9 @@ namespace Verity.Tests
             ShipLevel.Load("Player");
             EngineLoop.RunFrame(Frame);
             NetworkManager.Singleton.StartHost();
-            // The hub's audio source is attached 1.5 s after it spawns.
-            RunFor(3f);
+            // The voice loads in the background, and the hub's audio source is attached 1.5 s after it spawns.
+            RunUntil(() => VerityTts.IsVoiceReady && VerityNetworkManager.Instance != null
+                && VerityTts.HasAudioSource(VerityNetworkManager.Instance.gameObject));
         }
 
         public static void Start() { }
@@ -82,12 +86,29 @@ namespace Verity.Tests
             return Since(mark);
         }
 
-        /// <summary>Says a line into the microphone: both speech engines hear it.</summary>
-        public static void Say(string line)
+        /// <summary>
+        /// Says a line into the microphone once Verity is quiet and her echo guard has passed: both
+        /// speech engines hear it. Returns the mark to read what followed from.
+        /// </summary>
+        public static int Say(string line)
         {
+            RunUntil(() => !VerityTts.IsBusy(VerityNetworkManager.Instance.gameObject));
+            RunFor(2.5f);
+            int mark = Mark;
             SpeechRecognitionAPI.Engine.Recognize(line);
             PySpeech.Engine.Recognize(line);
+            return mark;
         }
+
+        /// <summary>What the model stand-in echoes becomes Verity's reply, run through the host's pipeline.</summary>
+        public static string Think(string transcript, string expect)
+        {
+            int mark = Mark;
+            OllamaPipelineHost.Instance.HandleTranscript(0, "Player", transcript);
+            return WaitFor(mark, expect);
+        }
+
+        public static string Spoken(string text) => $"[TTS-Company] VerityNetworkManager says (verity): \"{text}\"";
 
         private static int FreePort()
         {
