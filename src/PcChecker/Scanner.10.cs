@@ -25,12 +25,12 @@ public partial class Scanner
         /// Keyed by file reference; each entry keeps the name and parent reference, so a full path
         /// is rebuilt by walking parents up to the root.
         /// </summary>
-        public readonly Dictionary<long, (string name, long parent)> Dirs = new();
+        public readonly Dictionary<long, (string Name, long Parent)> Dirs = new();
         /// <summary>
         /// Caches already rebuilt paths per reference so shared parent chains are walked once.
         /// </summary>
         public readonly Dictionary<long, string> Resolved = new();
-        public readonly Dictionary<long, (string path, long usn, DateTime ts)> PendingOld = new();
+        public readonly Dictionary<long, (string Name, long Parent, DateTime Time)> PendingOld = new();
     }
 
     /// <summary>
@@ -42,9 +42,4 @@ public partial class Scanner
 
     // RPF-Archiv-Index: Name, Offset/CompSize/Size, Enc-Marker
     private sealed record RpfEntry(string Name, bool IsDir, bool Resource, long Offset, int CompSize, int Size, uint Enc);
-
-    // SMBIOS: BIOS/Board/System-Vendor-Strings
-    private sealed record Smbios(string BiosVendor, string BiosVersion, string SysManufacturer,
-        string SysProduct, string SysSerial, string SysUuid, string BoardManufacturer,
-        string BoardProduct, string BoardSerial);
 }

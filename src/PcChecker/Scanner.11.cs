@@ -18,8 +18,6 @@ public record ScanProgress(int Percent, string Stage, int Group = -1);
 /// <summary>Scan engine: trace collection.</summary>
 public partial class Scanner
 {
-    private sealed partial record Smbios;
-
     /// <summary>
     /// Each pattern keeps the same text as single-byte and as UTF-16 bytes, so both string
     /// encodings can be matched in raw memory.
@@ -38,7 +36,7 @@ public partial class Scanner
         /// The key is case-insensitive, so the same hit reported with different casing is stored
         /// once. A later hit under an equal key replaces the earlier value.
         /// </summary>
-        public readonly Dictionary<string, (LivePattern, int, string)> Hits = new(StringComparer.OrdinalIgnoreCase);
+        public readonly Dictionary<string, (LivePattern Pattern, int Count, string Ctx)> Hits = new(StringComparer.OrdinalIgnoreCase);
         public readonly HashSet<string> Paths = new(StringComparer.OrdinalIgnoreCase);
     }
 

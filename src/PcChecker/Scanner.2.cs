@@ -199,7 +199,6 @@ public partial class Scanner
         return Encoding.Unicode.GetString(buf).TrimEnd('\0');
     }
 
-    private readonly record struct DeviceRec(string InstanceId, string Friendly, DateTime? FirstInstall, DateTime? LastArrival);
 
     private List<DeviceRec> EnumDevices(string enumerator, bool presentOnly)
     {

@@ -15,7 +15,7 @@ public partial class Scanner
     private readonly Dictionary<string, KwHit> _exact = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<(string V, string S)> _domains = new();
     private readonly Dictionary<string, KwHit> _hashes = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<(string N, string S, byte[] A, byte[] W)> _mem = new();
+    private readonly List<(string Low, string Sev, byte[] LowC, byte[] LowH)> _mem = new();
     private readonly List<Finding> _findings = new();
     private readonly HashSet<string> _seen = new();
     private readonly List<string> _notes = new();
@@ -39,8 +39,8 @@ public partial class Scanner
     private readonly HashSet<string> _missingChecked = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> _pfDeleted = new();
     private readonly List<string> _recycleEmptied = new();           // drives whose Recycle Bin was cleared recently
-    private readonly Dictionary<string, (int Deleted, int Total)> _deletedByDir =
-        new(StringComparer.OrdinalIgnoreCase);                      // (deleted, total) tally per directory
+    private readonly Dictionary<string, (int exe, int arch)> _deletedByDir =
+        new(StringComparer.OrdinalIgnoreCase);                      // (executables, archives) deleted per directory
     private readonly List<ExecEntry> _executions = new();
     private readonly List<(long Size, string Sha1, string File, string Hold)> _sizeSigs = new();
     private readonly List<(long Size, long H, string File, string Hold)> _peSigs = new();

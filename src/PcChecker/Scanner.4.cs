@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
@@ -37,7 +38,6 @@ public partial class Scanner
             new(1, 2, "Analyzing ShimCache and Amcache...", "ShimCache", Shimcache),
             new(1, 2, "Analyzing ShimCache and Amcache...", "Amcache", Amcache),
             new(1, 1, "Prefetch, Jump List and LNK traces...", "Prefetch", Prefetch),
-            new(1, 1, "Prefetch, Jump List and LNK traces...", "recent files", RecentFiles),
             new(1, 2, "Prefetch, Jump List and LNK traces...", "Jump List / LNK", ShellTraces),
             new(1, 2, "Checking event logs...", "event logs", EventLogs),
             new(2, 2, "Checking running processes...", "running processes", Processes),
@@ -298,7 +298,7 @@ public partial class Scanner
                 foreach (var kv in occ)
                 {
                     // Severity comes from the first _mem entry with that name.
-                    var sev = _mem.First(x => x.Name == kv.Key).Severity;
+                    var sev = _mem.First(x => x.Low == kv.Key).Sev;
                     Add(sev, "Memory", kv.Key, $"{g.ProcessName}: the string \"{kv.Key}\" is present in the game's memory ({kv.Value.Count} memory regions)");
                 }
             }

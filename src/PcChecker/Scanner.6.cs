@@ -126,7 +126,7 @@ public partial class Scanner
                     else if (content && !IsSelf(f) && !Fx() && (ContentExt(ext) || (_hashes.Count > 0 && _scanExt.Contains(ext))))
                     {
                         // Any binary can embed cheat strings, not just loaders → every PE gets inspected
-                        if (nh == null && PeExt.Contains(ext) && (_deep || InMetadataScope(f)) && MetaBudgetOk())
+                        if (nh == null && IsExecExt(ext) && (_deep || InMetadataScope(f)) && MetaBudgetOk())
                             InspectMetadata(f, "Metaadat");
                         long len = 0; Try(() => len = new FileInfo(f).Length);
                         ScanFileContent(f, len, ContentExt(ext));

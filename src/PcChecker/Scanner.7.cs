@@ -335,6 +335,15 @@ public partial class Scanner
         if (_sigSkipped > 0)
             _notes.Add($"Signatures of {_sigSkipped} programs were not checked because of the time limit.");
         _notes.Add($"Execution history: {progs.Count} programs in the last 24 hours (Prefetch: {pfFiles} files, BAM: {bamRuns.Count} entries).");
+        // One entry per program: a path learned from a later source fills in a missing one.
+        ProgramAgg Agg(string key, string name, string? path)
+        {
+            if (!progs.TryGetValue(key, out var agg)) progs[key] = agg = new ProgramAgg { Name = name, Path = path };
+            agg.Path ??= path;
+            return agg;
+        }
+
+        void RunForensicChecks() => EvasionTools(prefetchNames);
     }
 
     // ---------------------------------------------------------

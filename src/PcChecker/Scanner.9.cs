@@ -226,6 +226,9 @@ namespace PcChecker
             Try(() => raw = ReadSmbios());
             var reg = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
             string V(string name) => reg?.GetValue(name)?.ToString()?.Trim() ?? "";
+            // The first WMI row's value, or "" when the query failed or returned nothing.
+            static string gz(List<Dictionary<string, string>>? rows, string property) =>
+                rows is { Count: > 0 } && rows[0].TryGetValue(property, out var v) ? v ?? "" : "";
             void Filter(string label, string shown, string shownSource, string other, string otherSource, string severity) =>
                 Add(severity, "HWID mismatch", label + " differs between sources",
                     $"{shownSource}: \"{shown}\", {otherSource}: \"{other}\". The hardware data is filtered or spoofed.");
@@ -412,7 +415,7 @@ namespace PcChecker
             return p;
         }
 
-        private bool DriverSigned(string path) => InspectSignature(path).Trusted || Signature.IsCatalogSigned(path);
+        private bool DriverSigned(string path) => IsValidlySigned(path);
 
         private void LoadedKernelDrivers()
         {
