@@ -83,7 +83,7 @@ public partial class Scanner
         Kw("cfx.re", "high"), Kw("fivem.net", "high"), Kw("runtime.fivem.net", "high"), Kw("keymaster.fivem.net", "high"),
         Kw("lambda.fivem.net", "high"), Kw("servers-frontend.fivem.net", "medium"), Kw("rockstargames.com", "medium"),
         Kw("socialclub.rockstargames.com", "medium"), Kw("prod.cloud.rockstargames.com", "medium"),
-        Kw("rsg.sc", "medium"), Kw("verity", "high")
+        Kw("rsg.sc", "medium")
     };
 
     // USB ids (VID_xxxx&PID_yyyy prefixes) of devices used as cheat hardware: DMA boards, input spoofers.

@@ -259,11 +259,12 @@ public partial class Scanner
             .Select(u => Path.Combine(u, @"AppData\Roaming\Microsoft\Windows\Start Menu\Programs\Startup"))));
         foreach (var dir in startups.Where(Directory.Exists))
             foreach (var file in Directory.EnumerateFiles(dir))
-            {
-                _items++;
-                var targets = file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) ? ExtractPaths(File.ReadAllBytes(file)).ToList() : new List<string> { file };
-                foreach (var target in targets) CheckAutostart("Startup folder: " + file, target, target);
-            }
+                Try(() =>
+                {
+                    _items++;
+                    var targets = file.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase) ? ExtractPaths(File.ReadAllBytes(file)).ToList() : new List<string> { file };
+                    foreach (var target in targets) CheckAutostart("Startup folder: " + file, target, target);
+                });
     }
 
     private void CheckAutostart(string where, string path, string command)

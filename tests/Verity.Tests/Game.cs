@@ -86,18 +86,21 @@ namespace Verity.Tests
             return Since(mark);
         }
 
-        /// <summary>
-        /// Says a line into the microphone once Verity is quiet and her echo guard has passed: both
-        /// speech engines hear it. Returns the mark to read what followed from.
-        /// </summary>
+        /// <summary>Says a line into the microphone once Verity is quiet: both speech engines hear it.</summary>
         public static int Say(string line)
         {
-            RunUntil(() => !VerityTts.IsBusy(VerityNetworkManager.Instance.gameObject));
-            RunFor(2.5f);
-            int mark = Mark;
+            int mark = Quiet();
             SpeechRecognitionAPI.Engine.Recognize(line);
             PySpeech.Engine.Recognize(line);
             return mark;
+        }
+
+        /// <summary>Waits until Verity is quiet and her echo guard has passed; returns the mark to read from.</summary>
+        public static int Quiet()
+        {
+            RunUntil(() => !VerityTts.IsBusy(VerityNetworkManager.Instance.gameObject));
+            RunFor(2.5f);
+            return Mark;
         }
 
         /// <summary>What the model stand-in echoes becomes Verity's reply, run through the host's pipeline.</summary>

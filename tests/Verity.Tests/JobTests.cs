@@ -160,7 +160,7 @@ namespace Verity.Tests
         [Fact]
         public void TheWakeWordButtonReportsWhatVoskHeardAndHoldsItBack()
         {
-            int mark = Game.Say("/nothing");
+            int mark = Game.Quiet();
             LethalConfigManager.PressButton("2. Wake Word (Vosk)");
             Game.RunFor(1f);
             SpeechRecognitionAPI.Engine.Recognize("hey verdi open up");
