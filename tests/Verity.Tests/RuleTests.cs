@@ -179,21 +179,34 @@ namespace Verity.Tests
             }
         }
 
+        /// <summary>A HUD whose chat refuses lines, as when the game's chat method is gone or fails.</summary>
+        private sealed class ChatlessHud : HUDManager
+        {
+            public new void AddChatMessage(string chatMessage, string nameOfUserWhoTyped = "") => throw new System.InvalidOperationException("the chat is closed");
+        }
+
         [Fact]
-        public void WithoutAHudChatLinesGoToTheLog()
+        public void ChatFallsBackToATipAndWithoutAHudToTheLog()
         {
             HUDManager hud = HUDManager.Instance;
-            HUDManager.Instance = null!;
+            ChatlessHud chatless = new GameObject("ChatlessHud").AddComponent<ChatlessHud>();
             try
             {
                 int mark = Game.Mark;
-                ChatBridge.ShowPrivateChat("Nobody sees this.");
-                Assert.Contains("[Verity chat] Nobody sees this.", Game.Since(mark));
+                ChatBridge.ShowPrivateChat("The chat is closed.");
+                Assert.Contains("[Tip (warning)] Verity: The chat is closed.", Game.Since(mark));
                 Assert.DoesNotContain("[Chat]", Game.Since(mark));
+
+                HUDManager.Instance = null!;
+                mark = Game.Mark;
+                ChatBridge.AddSystemChatMessage("Nobody sees this.");
+                Assert.Contains("[Verity chat] Nobody sees this.", Game.Since(mark));
+                Assert.DoesNotContain("[Tip", Game.Since(mark));
             }
             finally
             {
                 HUDManager.Instance = hud;
+                Object.Destroy(chatless.gameObject);
             }
         }
     }
