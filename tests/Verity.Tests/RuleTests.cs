@@ -158,6 +158,8 @@ namespace Verity.Tests
             int mark = Game.Mark;
             LNetworkMessage<string>.Connect("Verity.msg.RequestSession").SendServer(string.Empty);
             Assert.Contains("[Chat] Verity: Your Verity version () doesn't match the host's (1.1.0).", Game.Since(mark));
+            LNetworkMessage<string>.Connect("Verity.msg.RequestAndSubmit").SendServer("1.1.0");
+            Assert.True(Game.RunUntil(() => !UsageGuard.IsActiveUser(0)));
             Assert.DoesNotContain("internal error", Game.Since(mark));
 
             LNetworkMessage<string>.Connect("Verity.msg.RequestAndSubmit").SendServer("1.1.0\u001fBob\u001fsay\u001fagain");
