@@ -61,13 +61,11 @@ namespace Unity.Netcode
         internal uint GlobalObjectIdHash;
 
         public bool IsPlayerObject { get; set; }
-        public bool IsSpawned { get; private set; }
 
         public void Spawn(bool destroyWithScene = false)
         {
             if (NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer)
                 throw new NotServerException("Only the server can spawn network objects.");
-            IsSpawned = true;
             foreach (NetworkBehaviour behaviour in gameObject.GetComponents<NetworkBehaviour>())
                 behaviour.OnNetworkSpawn();
         }
