@@ -199,7 +199,6 @@ public partial class Scanner
         return Encoding.Unicode.GetString(buf).TrimEnd('\0');
     }
 
-
     private List<DeviceRec> EnumDevices(string enumerator, bool presentOnly)
     {
         var list = new List<DeviceRec>();

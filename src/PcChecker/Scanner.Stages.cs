@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Management;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -127,7 +126,8 @@ public partial class Scanner
     /// <summary>
     /// Parent and start time of the running programs. Unsigned programs from user, temporary or
     /// removable locations are marked suspicious for the network check, and a program started by
-    /// a block-listed one is reported. lsass and protected processes are not opened.
+    /// a block-listed one is reported. lsass and PIDs up to 4 are skipped; every other process is
+    /// opened with limited query rights.
     /// </summary>
     private void ProcessForensics()
     {
@@ -327,7 +327,7 @@ public partial class Scanner
                 _items++;
                 var xml = File.ReadAllText(file);
                 var task = file.Substring(root.Length);
-                foreach (Match m in Regex.Matches(xml, @"<Exec>.*?<Command>(.*?)</Command>(?:.*?<Arguments>(.*?)</Arguments>)?.*?</Exec>", RegexOptions.Singleline))
+                foreach (Match m in Regex.Matches(xml, @"<Exec>(?:(?!</Exec>).)*?<Command>(.*?)</Command>(?:(?:(?!</Exec>).)*?<Arguments>(.*?)</Arguments>)?.*?</Exec>", RegexOptions.Singleline))
                 {
                     var command = WebUtility.HtmlDecode(m.Groups[1].Value).Trim();
                     var args = WebUtility.HtmlDecode(m.Groups[2].Value).Trim();

@@ -85,6 +85,23 @@ public class ScannerRuleTests
     }
 
     [Fact]
+    public void EachScheduledTaskActionIsCheckedWithItsOwnArguments()
+    {
+        // On Linux WindowsDir is empty, so the scan reads System32/Tasks under the working folder.
+        var windows = (string)typeof(Scanner).GetField("WindowsDir", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var tasks = Directory.CreateDirectory(Path.Combine(windows, "System32", "Tasks", "PcCheckerTest" + Guid.NewGuid().ToString("N")));
+        try
+        {
+            File.WriteAllText(Path.Combine(tasks.FullName, "Two"), @"<Exec><Command>C:\a.exe</Command></Exec><Exec><Command>C:\b.exe</Command><Arguments>-x C:\Users\u\cheat.exe</Arguments></Exec>");
+            var s = new Scanner(new Blocklist { Keywords = { new() { Name = "cheat", Severity = "high" } } });
+            Call(s, "ScheduledTasks");
+            var finding = Assert.Single(Findings(s), f => f.Category == "Scheduled task");
+            Assert.EndsWith(@"Two: C:\b.exe -x C:\Users\u\cheat.exe", finding.Detail);
+        }
+        finally { tasks.Delete(true); }
+    }
+
+    [Fact]
     public void RecycleBinRecordsAreParsedInBothVersions()
     {
         var deleted = new DateTime(2026, 5, 6, 7, 8, 9);
