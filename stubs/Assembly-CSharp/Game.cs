@@ -8,7 +8,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
-public enum CauseOfDeath { Unknown = 0, Bludgeoning, Gravity, Blast, Strangulation, Suffocation }
+public enum CauseOfDeath { Unknown = 0 }
 
 public class StartOfRound : NetworkBehaviour
 {
@@ -49,7 +49,6 @@ public class HUDManager : MonoBehaviour
 
 public class Item
 {
-    public string itemName = string.Empty;
     public bool isScrap;
 }
 
@@ -156,7 +155,7 @@ public static class ShipLevel
     private static GrabbableObject Scrap(GameObject parent, string name, int value, bool inShip)
     {
         GrabbableObject item = Child(parent, name, new Vector3(1f, 0.5f, -5f)).AddComponent<GrabbableObject>();
-        item.itemProperties = new Item { itemName = name, isScrap = true };
+        item.itemProperties = new Item { isScrap = true };
         item.scrapValue = value;
         item.isInShipRoom = inShip;
         return item;

@@ -1,4 +1,4 @@
-// Stand-in for LethalConfig: keeps the mod description and every registered setting and button;
+// Stand-in for LethalConfig: keeps every registered setting and button;
 // the host presses a button by its name, as a player would in the menu.
 using System;
 using System.Collections.Generic;
@@ -13,10 +13,9 @@ namespace LethalConfig
     {
         private static readonly List<BaseConfigItem> RegisteredItems = new List<BaseConfigItem>();
 
-        public static string ModDescription { get; private set; } = string.Empty;
         public static IReadOnlyList<BaseConfigItem> Items => RegisteredItems;
 
-        public static void SetModDescription(string description) => ModDescription = description;
+        public static void SetModDescription(string description) { }
         public static void AddConfigItem(BaseConfigItem configItem) => RegisteredItems.Add(configItem);
 
         /// <summary>Presses the button with this name (case ignored); false when there is none.</summary>
@@ -34,67 +33,50 @@ namespace LethalConfig.ConfigItems
 {
     public abstract class BaseConfigItem
     {
-        protected BaseConfigItem(string section, string name, string description)
-        {
-            Section = section;
-            Name = name;
-            Description = description;
-        }
+        protected BaseConfigItem(string name) { Name = name; }
 
-        public string Section { get; }
         public string Name { get; }
-        public string Description { get; }
     }
 
     public class GenericButtonConfigItem : BaseConfigItem
     {
         public GenericButtonConfigItem(string section, string name, string description, string buttonText, GenericButtonOptions.GenericButtonHandler buttonHandler)
-            : base(section, name, description)
+            : base(name)
         {
-            ButtonText = buttonText;
             Handler = buttonHandler;
         }
 
-        public string ButtonText { get; }
         internal GenericButtonOptions.GenericButtonHandler Handler { get; }
     }
 
     public abstract class BaseValueConfigItem<T> : BaseConfigItem
     {
-        protected BaseValueConfigItem(ConfigEntry<T> configEntry, BaseOptions options)
-            : base(configEntry.Definition.Section, configEntry.Definition.Key, configEntry.Description.Description)
-        {
-            Entry = configEntry;
-            Options = options;
-        }
-
-        public ConfigEntry<T> Entry { get; }
-        public BaseOptions Options { get; }
+        protected BaseValueConfigItem(ConfigEntry<T> configEntry) : base(configEntry.Definition.Key) { }
     }
 
     public class TextInputFieldConfigItem : BaseValueConfigItem<string>
     {
-        public TextInputFieldConfigItem(ConfigEntry<string> configEntry, TextInputFieldOptions options) : base(configEntry, options) { }
+        public TextInputFieldConfigItem(ConfigEntry<string> configEntry, TextInputFieldOptions options) : base(configEntry) { }
     }
 
     public class IntInputFieldConfigItem : BaseValueConfigItem<int>
     {
-        public IntInputFieldConfigItem(ConfigEntry<int> configEntry, IntInputFieldOptions options) : base(configEntry, options) { }
+        public IntInputFieldConfigItem(ConfigEntry<int> configEntry, IntInputFieldOptions options) : base(configEntry) { }
     }
 
     public class IntSliderConfigItem : BaseValueConfigItem<int>
     {
-        public IntSliderConfigItem(ConfigEntry<int> configEntry, IntSliderOptions options) : base(configEntry, options) { }
+        public IntSliderConfigItem(ConfigEntry<int> configEntry, IntSliderOptions options) : base(configEntry) { }
     }
 
     public class BoolCheckBoxConfigItem : BaseValueConfigItem<bool>
     {
-        public BoolCheckBoxConfigItem(ConfigEntry<bool> configEntry, BoolCheckBoxOptions options) : base(configEntry, options) { }
+        public BoolCheckBoxConfigItem(ConfigEntry<bool> configEntry, BoolCheckBoxOptions options) : base(configEntry) { }
     }
 
     public class FloatSliderConfigItem : BaseValueConfigItem<float>
     {
-        public FloatSliderConfigItem(ConfigEntry<float> configEntry, FloatSliderOptions options) : base(configEntry, options) { }
+        public FloatSliderConfigItem(ConfigEntry<float> configEntry, FloatSliderOptions options) : base(configEntry) { }
     }
 }
 

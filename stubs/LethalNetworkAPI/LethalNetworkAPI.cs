@@ -12,21 +12,17 @@ namespace LethalNetworkAPI
 
         private Action<TData, ulong>? _onServerReceived;
         private Action<TData>? _onClientReceived;
-        private Action<TData, ulong>? _onClientReceivedFromClient;
 
-        private LNetworkMessage(string identifier) { Identifier = identifier; }
-
-        public string Identifier { get; }
+        private LNetworkMessage() { }
 
         /// <summary>Connecting to a name that is already connected adds the handlers to that message.</summary>
         public static LNetworkMessage<TData> Connect(string identifier, Action<TData, ulong>? onServerReceived = null,
-            Action<TData>? onClientReceived = null, Action<TData, ulong>? onClientReceivedFromClient = null)
+            Action<TData>? onClientReceived = null)
         {
             if (!Registry.TryGetValue(identifier, out LNetworkMessage<TData>? message))
-                Registry[identifier] = message = new LNetworkMessage<TData>(identifier);
+                Registry[identifier] = message = new LNetworkMessage<TData>();
             message._onServerReceived += onServerReceived;
             message._onClientReceived += onClientReceived;
-            message._onClientReceivedFromClient += onClientReceivedFromClient;
             return message;
         }
 
@@ -38,8 +34,6 @@ namespace LethalNetworkAPI
             if (clientGuid == ServerOnly().LocalClientId)
                 _onClientReceived?.Invoke(data);
         }
-
-        public void SendClient(TData data, int playerId) => SendClient(data, (ulong)playerId);
 
         public void SendClients(TData data)
         {

@@ -10,7 +10,6 @@ namespace Unity.Netcode
     public class NetworkManager : MonoBehaviour
     {
         private readonly Dictionary<ulong, NetworkClient> _clients = new Dictionary<ulong, NetworkClient>();
-        private readonly Dictionary<uint, GameObject> _prefabs = new Dictionary<uint, GameObject>();
 
         public static NetworkManager Singleton { get; private set; } = null!;
 
@@ -30,8 +29,7 @@ namespace Unity.Netcode
             if (Singleton == this) Singleton = null!;
         }
 
-        public void AddNetworkPrefab(GameObject prefab) =>
-            _prefabs[prefab.GetComponent<NetworkObject>().GlobalObjectIdHash] = prefab;
+        public void AddNetworkPrefab(GameObject prefab) { }
 
         /// <summary>Starts as host: this process is the server and client 0, whose player object is the scene's player.</summary>
         public bool StartHost()
@@ -39,7 +37,7 @@ namespace Unity.Netcode
             IsListening = IsServer = IsHost = true;
             LocalClientId = 0;
             NetworkObject? player = FindObjectsOfType<NetworkObject>().FirstOrDefault(o => o.IsPlayerObject);
-            _clients[0] = new NetworkClient { ClientId = 0, PlayerObject = player! };
+            _clients[0] = new NetworkClient { PlayerObject = player! };
             return true;
         }
 
@@ -52,7 +50,6 @@ namespace Unity.Netcode
 
     public class NetworkClient
     {
-        public ulong ClientId;
         public NetworkObject PlayerObject = null!;
     }
 

@@ -72,7 +72,7 @@ namespace UnityEngine
 
     public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere }
 
     public class Light : Behaviour { }
     public class Camera : Behaviour { }
@@ -129,7 +129,6 @@ namespace UnityEngine
     public class Texture : Object
     {
         public int width { get; internal set; }
-        public int height { get; internal set; }
         public TextureWrapMode wrapMode { get; set; }
         public FilterMode filterMode { get; set; }
     }
@@ -139,29 +138,25 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
-            this.height = height;
-            format = textureFormat;
         }
 
-        public TextureFormat format { get; }
         public static Texture2D whiteTexture { get; } = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
     }
 
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Clamp }
+    public enum FilterMode { Bilinear }
 
     public static class ImageConversion
     {
         private static readonly byte[] PngSignature = { 137, 80, 78, 71, 13, 10, 26, 10 };
 
-        /// <summary>Takes the size from a PNG's header; anything that is not a PNG is refused.</summary>
+        /// <summary>Takes the width from a PNG's header; anything that is not a PNG is refused.</summary>
         public static bool LoadImage(Texture2D tex, byte[] data)
         {
             if (data == null || data.Length < 24 || !data.AsSpan(0, 8).SequenceEqual(PngSignature))
                 return false;
             tex.width = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
-            tex.height = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
             return true;
         }
     }
@@ -174,12 +169,9 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; internal set; }
-    }
+    public struct Scene { }
 
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public static class SceneManager
     {
@@ -187,6 +179,6 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>The scene's objects are built by the game stand-in; this announces that the scene is loaded.</summary>
         public static void LoadScene(string sceneName) =>
-            sceneLoaded?.Invoke(new Scene { name = sceneName }, LoadSceneMode.Single);
+            sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single);
     }
 }

@@ -114,7 +114,7 @@ namespace Verity.Audio
         /// <summary>True while TTS-Company is generating or playing on the speaker.</summary>
         public static bool IsBusy(GameObject speaker) =>
             Resolve() && speaker != null
-            && ((bool)Call(_isSpeaking!, speaker, false)! || (bool)Call(_isGenerating!, speaker, false)!);
+            && ((bool)Call(_isSpeaking!, speaker, true)! || (bool)Call(_isGenerating!, speaker, true)!);
 
         public static bool HasAudioSource(GameObject speaker) =>
             Resolve() && speaker != null && speaker.GetComponent(_audioSourceType!) != null;
@@ -135,7 +135,7 @@ namespace Verity.Audio
 
         /// <summary>TTS-Company's state for the object: Invalid, Idle, GeneratingTTS or ActivelySpeaking.</summary>
         public static string ObjectState(GameObject speaker) =>
-            Resolve() && speaker != null ? Call(_state!, speaker, false)!.ToString()! : "Invalid";
+            Resolve() && speaker != null ? Call(_state!, speaker, true)!.ToString()! : "Invalid";
 
         public static IEnumerable<string> DescribeStatus(GameObject? hub)
         {
