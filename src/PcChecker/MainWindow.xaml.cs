@@ -191,12 +191,13 @@ By ticking ""I have read and accept the terms"" you confirm that you understand 
         /// </summary>
         private static bool GameRunning()
         {
+            bool running = false;
             foreach (var p in Process.GetProcesses())
             {
                 using (p)
-                    if (p.ProcessName.StartsWith("FiveM", StringComparison.OrdinalIgnoreCase)) return true;
+                    if (p.ProcessName.StartsWith("FiveM", StringComparison.OrdinalIgnoreCase)) running = true;
             }
-            return false;
+            return running;
         }
 
         private void RefreshStatus()

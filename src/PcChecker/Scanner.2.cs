@@ -121,7 +121,7 @@ public partial class Scanner
             int n = 0;
             // At most 1000 events per query are handled; each record is disposed after its handler
             // runs.
-            while ((rec = reader.ReadEvent()) != null && n++ < 1000)
+            while (n++ < 1000 && (rec = reader.ReadEvent()) != null)
                 using (rec)
                 {
                     _items++;

@@ -318,9 +318,9 @@ public partial class Scanner
             using var r = new EventLogReader(new EventLogQuery(log, PathType.LogName, "*[System[(EventID=" + id + ")]]"));
             EventRecord e;
             int n = 0;
-            // At most 2000 records per event ID are handled. n++ is evaluated only after ReadEvent
-            // returns a record.
-            while ((e = r.ReadEvent()) != null && n++ < 2000)
+            // At most 2000 records per event ID are handled. The count is checked before ReadEvent,
+            // so no record is read that is not handled and disposed.
+            while (n++ < 2000 && (e = r.ReadEvent()) != null)
             {
                 using (e)
                 {

@@ -95,7 +95,7 @@ namespace PcChecker
                             if ((uint)pe.TimeDateStamp == ts && (uint)pe.SizeOfImage == soi) { Add(sev, "PE fingerprint match", label, path + " (compile time and image size match a known cheat file)"); break; }
                         var packer = pe.SectionNames.FirstOrDefault(IsPackerSection);
                         if (packer != null)
-                            Add(InUserWritable(path) ? "medium" : "low", "Packelt program", name, $"{path}: protected (packed) program, typical section: {packer}, signature: {(sig == "none" ? "none" : "invalid")}");
+                            Add(InUserWritable(path) ? "medium" : "low", "Packelt program", name, $"{path}: protected (packed) program, typical section: {packer}, signature: {(sig == "unknown" ? "not checked" : sig)}");
                     }
                     if (size != null && _sizeSigs.Count > 0)
                     {

@@ -275,7 +275,9 @@ namespace PcChecker
                 }
                 Try(() =>
                 {
-                    foreach (ManagementObject mo in new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia").Get())
+                    using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
+                    using var media = searcher.Get();
+                    foreach (ManagementObject mo in media)
                     {
                         using (mo)
                         {
@@ -412,7 +414,8 @@ namespace PcChecker
             if (p.StartsWith(@"\Windows\", StringComparison.OrdinalIgnoreCase)) return (Path.GetPathRoot(WindowsDir) ?? "").TrimEnd('\\') + p;
             // A bare file name with no separator is taken to live in System32\drivers.
             if (!p.Contains('\\')) return Path.Combine(WindowsDir, "System32", "drivers", p);
-            return p;
+            // Any other relative path ("System32\drivers\x.sys") is relative to the Windows folder.
+            return Path.IsPathRooted(p) ? p : Path.Combine(WindowsDir, p);
         }
 
         private bool DriverSigned(string path) => IsValidlySigned(path);
