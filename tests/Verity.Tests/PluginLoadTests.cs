@@ -36,5 +36,23 @@ namespace Verity.Tests
             Assert.Same(happy, body.GetComponent<MeshRenderer>().material.mainTexture);
             Assert.Equal(256, happy.width);
         }
+
+        [Fact]
+        public void ARoundStartAfterAnAnchorSearchCutShortByAnUnloadSearchesAgain()
+        {
+            Game.Start();
+            GameObject environment = GameObject.Find("Environment")!;
+            MethodInfo roundStart = typeof(StartOfRound).GetMethod("Start", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            environment.SetActive(false);
+            roundStart.Invoke(StartOfRound.Instance, null);
+            Game.RunFor(1f);
+            Object.Destroy(GameObject.Find("VerityShipAnchorRunner"));
+            Game.RunFor(0.1f);
+            environment.SetActive(true);
+
+            int mark = Game.Mark;
+            roundStart.Invoke(StartOfRound.Instance, null);
+            Assert.Contains("Anchored to 'HangarShip'.", Game.WaitFor(mark, "Anchored to", 2f));
+        }
     }
 }

@@ -238,7 +238,8 @@ public static class CommandExecutor
     private static bool TryKillViaServerRpc(PlayerControllerB target)
     {
         // The first method with the name is used, and each argument is chosen by name first, then
-        // by type, so an enum named "cause…" gets value 0 and any "anim…" parameter gets 0.
+        // by type, so an enum named "cause…" gets value 0, an int "player…" parameter the target's
+        // index among the round's players, and any "anim…" parameter gets 0.
         try
         {
             var method = typeof(PlayerControllerB).GetMethods()
@@ -254,6 +255,8 @@ public static class CommandExecutor
 
                 if (pName.Contains("cause") && pType.IsEnum)
                     args[i] = Enum.ToObject(pType, 0); // CauseOfDeath.Unknown
+                else if (pName.Contains("player") && pType == typeof(int))
+                    args[i] = Array.IndexOf(StartOfRound.Instance.allPlayerScripts, target);
                 else if (pName.Contains("anim"))
                     args[i] = 0;
                 else if (pType == typeof(Vector3))

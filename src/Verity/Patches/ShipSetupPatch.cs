@@ -71,6 +71,9 @@ namespace Verity.Patches
                 // The runner removes itself after the single spawn.
                 Destroy(gameObject);
             }
+
+            // A runner destroyed mid-search (the scene unloads) lets the next round start search again.
+            private void OnDestroy() => _runnerActive = false;
         }
     }
 }
