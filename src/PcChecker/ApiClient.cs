@@ -38,7 +38,7 @@ namespace PcChecker
             {
                 DateTimeOffset t0 = DateTimeOffset.UtcNow;
                 var res = await _http.PostAsJsonAsync("/api/start",
-                    new { accessKey = code, agreed = true, version = "5.0", machineName = machine }, Json);
+                    new { accessKey = code, agreed = true, version = Tos.Version, machineName = machine }, Json);
                 DateTimeOffset t1 = DateTimeOffset.UtcNow;
                 if (res.IsSuccessStatusCode)
                 {
