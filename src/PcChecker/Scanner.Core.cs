@@ -11,21 +11,21 @@ namespace PcChecker;
 
 public partial class Scanner
 {
-    private readonly List<(string U, KwHit H)> _kw = new();
+    private readonly List<(string Key, KwHit Hit)> _kw = new();
     private readonly Dictionary<string, KwHit> _exact = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<(string V, string S)> _domains = new();
+    private readonly List<(string Domain, string Severity)> _domains = new();
     private readonly Dictionary<string, KwHit> _hashes = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<(string Low, string Sev, byte[] LowC, byte[] LowH)> _mem = new();
+    private readonly List<(string Name, string Severity, byte[] Ascii, byte[] Wide)> _mem = new();
     private readonly List<Finding> _findings = new();
     private readonly HashSet<string> _seen = new();
     private readonly List<string> _notes = new();
-    private readonly List<(string N, string S, byte[] B)> _macro = new();   // macro strings (as lowercase ASCII)
+    private readonly List<(string Name, string Severity, byte[] Pattern)> _macro = new();   // macro strings (as lowercase ASCII)
     private readonly Dictionary<string, bool> _manifestCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, bool> _validSigCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, KwHit> _kwByNorm = new();              // normalized-keyword lookup cache
     private readonly HashSet<string> _hashChecked = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<(string N, string S)> _protected = new();
-    private readonly List<(string P, string S)> _hwIds = new();
+    private readonly List<(string Domain, string Severity)> _protected = new();
+    private readonly List<(string Pattern, string Severity)> _hwIds = new();
     private readonly HashSet<string> _gtaDirs = new(StringComparer.OrdinalIgnoreCase);
     private readonly Stopwatch _metaSw = new();             // timer for the dates/signing/shadow-copy budget
     private readonly List<string> _trustedPublishers = new();
@@ -42,10 +42,10 @@ public partial class Scanner
     private readonly Dictionary<string, (int exe, int arch)> _deletedByDir =
         new(StringComparer.OrdinalIgnoreCase);                      // (executables, archives) deleted per directory
     private readonly List<ExecEntry> _executions = new();
-    private readonly List<(long Size, string Sha1, string File, string Hold)> _sizeSigs = new();
-    private readonly List<(long Size, long H, string File, string Hold)> _peSigs = new();
+    private readonly List<(long Size, string Name, string Severity, string Hint)> _sizeSigs = new();
+    private readonly List<(long Timestamp, long SizeOfImage, string Name, string Severity)> _peSigs = new();
     private readonly Dictionary<string, string> _expectedSigners = new(StringComparer.OrdinalIgnoreCase);
-    private readonly Dictionary<string, (bool Ok, string Issues)> _sigInfo = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (bool Trusted, string? Subject)> _sigInfo = new(StringComparer.OrdinalIgnoreCase);
     private readonly Stopwatch _sigSw = new();               // time spent on signature checks
     private List<KeywordEntry> _evasionToolList = new();
     private readonly List<GameFileEntry> _gameFiles = new();
@@ -141,8 +141,8 @@ public partial class Scanner
         {
             // Descending by normalized length. On a tie, the lower SeverityRank (higher severity)
             // sorts first.
-            var length = b.U.Length.CompareTo(a.U.Length);
-            return length != 0 ? length : SeverityRank(a.H.Severity).CompareTo(SeverityRank(b.H.Severity));
+            var length = b.Key.Length.CompareTo(a.Key.Length);
+            return length != 0 ? length : SeverityRank(a.Hit.Severity).CompareTo(SeverityRank(b.Hit.Severity));
         });
     }
 

@@ -109,7 +109,7 @@ public partial class Scanner
         uint uncompressedSize = BitConverter.ToUInt32(raw, 4);
         // Rejects a zero or oversized declared size before allocating, so a corrupt header cannot
         // force a huge allocation.
-        if (uncompressedSize == 0 || uncompressedSize > MEM_IMAGE) return null;
+        if (uncompressedSize == 0 || uncompressedSize > MaxPrefetchUncompressed) return null;
         var comp = new byte[raw.Length - 8];
         Buffer.BlockCopy(raw, 8, comp, 0, comp.Length);
         var dest = new byte[uncompressedSize];
@@ -135,7 +135,7 @@ public partial class Scanner
         try
         {
             var raw = File.ReadAllBytes(file);
-            if (raw.Length < 100 || raw.Length > ContentChunk) return null;
+            if (raw.Length < 100 || raw.Length > MaxPrefetchFile) return null;
             // Non-MAM files go through unchanged. Older uncompressed prefetch files are parsed
             // from the raw bytes.
             var b = DecompressMam(raw) ?? raw;

@@ -201,10 +201,10 @@ public partial class Scanner
                     var span = new ReadOnlySpan<byte>(_fileBuf, 0, len);
                     foreach (var m in _mem)
                     {
-                        if (hits != null && hits.Contains(m.Low)) continue;
+                        if (hits != null && hits.Contains(m.Name)) continue;
                         // Plain lowercase match, plus a variant that tolerates separators
                         // ("Spoofing Engine", "spoofing_engine" or "spoofing-engine" alike)
-                        if (ContainsWord(span, m.LowC, false) || ContainsWord(span, m.LowH, true)) (hits ??= new HashSet<string>()).Add(m.Low);
+                        if (ContainsWord(span, m.Ascii, false) || ContainsWord(span, m.Wide, true)) (hits ??= new HashSet<string>()).Add(m.Name);
                     }
                 }
                 // The last ContentOverlap bytes move to the front and the next read lands after
@@ -219,8 +219,8 @@ public partial class Scanner
             if (IsValidlySigned(path)) { _signedSkipped++; return; }
             foreach (var name in hits)
             {
-                var m = _mem.First(x => x.Low == name);
-                AddFile(m.Sev, "File content", name, path + " (the file contains a known cheat string: \"" + name + "\")", path);
+                var m = _mem.First(x => x.Name == name);
+                AddFile(m.Severity, "File content", name, path + " (the file contains a known cheat string: \"" + name + "\")", path);
             }
         }
         catch { }

@@ -225,9 +225,9 @@ namespace PcChecker
             Smbios? raw = null;
             Try(() => raw = ReadSmbios());
             var reg = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
-            string V(string name) => reg?.GetValue(name)?.ToString()?.Trim() ?? "";
+            string RegValue(string name) => reg?.GetValue(name)?.ToString()?.Trim() ?? "";
             // The first WMI row's value, or "" when the query failed or returned nothing.
-            static string gz(List<Dictionary<string, string>>? rows, string property) =>
+            static string WmiValue(List<Dictionary<string, string>>? rows, string property) =>
                 rows is { Count: > 0 } && rows[0].TryGetValue(property, out var v) ? v ?? "" : "";
             void Filter(string label, string shown, string shownSource, string other, string otherSource, string severity) =>
                 Add(severity, "HWID mismatch", label + " differs between sources",
@@ -238,29 +238,29 @@ namespace PcChecker
                 _items += 3;
                 if (board == null && bios == null)
                     _notes.Add("WMI hardware data cannot be queried (WMI service broken or disabled).");
-                foreach (var (label, wmiV, regV, rawV) in new[]
+                foreach (var (label, regV, wmiV, rawV) in new[]
                 {
-                    ("Motherboard manufacturer", V("BaseBoardManufacturer"), gz(board, "Manufacturer"), raw?.BoardManufacturer),
-                    ("Motherboard model", V("BaseBoardProduct"), gz(board, "Product"), raw?.BoardProduct),
-                    ("System manufacturer", V("SystemManufacturer"), gz(csp, "Vendor"), raw?.SysManufacturer),
-                    ("System model", V("SystemProductName"), gz(csp, "Name"), raw?.SysProduct),
-                    ("BIOS vendor", V("BIOSVendor"), gz(bios, "Manufacturer"), raw?.BiosVendor),
-                    ("BIOS version", V("BIOSVersion"), gz(bios, "SMBIOSBIOSVersion"), raw?.BiosVersion),
+                    ("Motherboard manufacturer", RegValue("BaseBoardManufacturer"), WmiValue(board, "Manufacturer"), raw?.BoardManufacturer),
+                    ("Motherboard model", RegValue("BaseBoardProduct"), WmiValue(board, "Product"), raw?.BoardProduct),
+                    ("System manufacturer", RegValue("SystemManufacturer"), WmiValue(csp, "Vendor"), raw?.SysManufacturer),
+                    ("System model", RegValue("SystemProductName"), WmiValue(csp, "Name"), raw?.SysProduct),
+                    ("BIOS vendor", RegValue("BIOSVendor"), WmiValue(bios, "Manufacturer"), raw?.BiosVendor),
+                    ("BIOS version", RegValue("BIOSVersion"), WmiValue(bios, "SMBIOSBIOSVersion"), raw?.BiosVersion),
                 })
                 {
                     // A comparison is skipped when either side is empty, so a source that could
                     // not be read raises no mismatch.
-                    if (wmiV != "" && regV != "" && NormId(wmiV) != NormId(regV))
-                        Filter(label, wmiV, "registry (at boot)", regV, "WMI (most)", "high");
-                    if (!string.IsNullOrEmpty(rawV) && regV != "" && NormId(rawV) != NormId(regV))
-                        Filter(label, rawV, "nyers SMBIOS", regV, "WMI", "high");
+                    if (regV != "" && wmiV != "" && NormId(regV) != NormId(wmiV))
+                        Filter(label, regV, "registry (at boot)", wmiV, "WMI (most)", "high");
+                    if (!string.IsNullOrEmpty(rawV) && wmiV != "" && NormId(rawV) != NormId(wmiV))
+                        Filter(label, rawV, "nyers SMBIOS", wmiV, "WMI", "high");
                 }
                 foreach (var (label, wmiSerial, rawSerial) in new[]
                 {
-                    ("Motherboard serial", gz(board, "SerialNumber"), raw?.BoardSerial),
-                    ("System serial", gz(csp, "IdentifyingNumber"), raw?.SysSerial),
-                    ("BIOS serial", gz(bios, "SerialNumber"), null),
-                    ("Rendszer UUID", gz(csp, "UUID"), raw?.SysUuid),
+                    ("Motherboard serial", WmiValue(board, "SerialNumber"), raw?.BoardSerial),
+                    ("System serial", WmiValue(csp, "IdentifyingNumber"), raw?.SysSerial),
+                    ("BIOS serial", WmiValue(bios, "SerialNumber"), null),
+                    ("Rendszer UUID", WmiValue(csp, "UUID"), raw?.SysUuid),
                 })
                 {
                     // An empty WMI serial falls back to the raw SMBIOS value. The BIOS serial has

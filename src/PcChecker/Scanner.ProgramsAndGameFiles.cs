@@ -267,7 +267,7 @@ namespace PcChecker
                 string nm = noff < names.Length ? Encoding.ASCII.GetString(names, noff, e - noff) : "";
                 uint w0 = BitConverter.ToUInt32(toc, o + 4);
                 if (w0 == 0x7FFFFF00) { list.Add(new RpfEntry(nm, true, false, 0, 0, 0, 0)); continue; } // directory
-                bool res = (w0 & ReasonClose) != 0;
+                bool res = (w0 & RpfResourceFlag) != 0;
                 // Bytes 2..4 form a 24-bit little-endian value, bytes 5..7 another; the second
                 // counts 512-byte blocks, so for example 3 blocks gives an offset of 1536.
                 int p0 = toc[o + 2] | (toc[o + 3] << 8) | (toc[o + 4] << 16);

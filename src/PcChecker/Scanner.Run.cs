@@ -298,7 +298,7 @@ public partial class Scanner
                 foreach (var kv in occ)
                 {
                     // Severity comes from the first _mem entry with that name.
-                    var sev = _mem.First(x => x.Low == kv.Key).Sev;
+                    var sev = _mem.First(x => x.Name == kv.Key).Severity;
                     Add(sev, "Memory", kv.Key, $"{g.ProcessName}: the string \"{kv.Key}\" is present in the game's memory ({kv.Value.Count} memory regions)");
                 }
             }

@@ -361,10 +361,10 @@ public partial class Scanner
             var app = Environment.ExpandEnvironmentVariables(One("App"));
             var name = One("Name");
             bool game = app != "" && (IsGame(Path.GetFileNameWithoutExtension(app)) || gameDirs.Any(d => app.StartsWith(d, StringComparison.OrdinalIgnoreCase)));
-            var domain = _protected.FirstOrDefault(p => (name + " " + One("Desc")).Contains(p.N, StringComparison.OrdinalIgnoreCase));
+            var domain = _protected.FirstOrDefault(p => (name + " " + One("Desc")).Contains(p.Domain, StringComparison.OrdinalIgnoreCase));
             if (!game && domain == default) continue;
-            Add(game ? "high" : domain.S, "Firewall", game ? "Firewall rule blocks the game" : "Firewall rule blocks a game service",
-                $"Rule \"{name}\" ({One("Dir")}): blocks {(game ? app : domain.N)}.");
+            Add(game ? "high" : domain.Severity, "Firewall", game ? "Firewall rule blocks the game" : "Firewall rule blocks a game service",
+                $"Rule \"{name}\" ({One("Dir")}): blocks {(game ? app : domain.Domain)}.");
         }
     }
 

@@ -413,9 +413,9 @@ public partial class Scanner
                     foreach (var (dom, severity) in _domains)
                         if (host == dom || host.EndsWith("." + dom))
                             Add(severity, "Hosts file", dom, line);
-                    foreach (var (dom, name) in _protected)
+                    foreach (var (dom, severity) in _protected)
                         if (host == dom || host.EndsWith("." + dom))
-                            Add(name, "Anti-forensic", "Protected domain in the hosts file (redirect or block)", line);
+                            Add(severity, "Anti-forensic", "Protected domain in the hosts file (redirect or block)", line);
                 }
             }
         }
@@ -469,9 +469,9 @@ public partial class Scanner
                         return;
                     }
                 });
-                foreach (var (pat, name) in _hwIds)
+                foreach (var (pat, severity) in _hwIds)
                     if (vp.StartsWith(pat, StringComparison.OrdinalIgnoreCase))
-                    { Add(name, "USB device history", pat, (vp + " " + desc).Trim()); break; }
+                    { Add(severity, "USB device history", pat, (vp + " " + desc).Trim()); break; }
                 var hit = FreeTextHit(desc);
                 if (hit != null)
                     Add(hit.Severity == "high" ? "medium" : hit.Severity, "USB device history", hit.Name, (vp + " " + desc).Trim());
@@ -484,8 +484,7 @@ public partial class Scanner
     private static string UsnReason(uint r)
     {
         var parts = new List<string>();
-        // PAGE_GUARD is used here as the bit for the create reason.
-        if ((r & PAGE_GUARD) != 0) parts.Add("create");
+        if ((r & ReasonCreate) != 0) parts.Add("create");
         if ((r & ReasonDelete) != 0) parts.Add("delete");
         if ((r & 0x00001000) != 0) parts.Add("rename (old name)");   // RENAME_OLD
         if ((r & ReasonRenameNew) != 0) parts.Add("rename (new name)");
