@@ -20,7 +20,6 @@ public partial class Scanner
     private readonly HashSet<string> _seen = new();
     private readonly List<string> _notes = new();
     private readonly List<(string Name, string Severity, byte[] Pattern)> _macro = new();   // macro strings (as lowercase ASCII)
-    private readonly Dictionary<string, bool> _manifestCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, bool> _validSigCache = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, KwHit> _kwByNorm = new();              // normalized-keyword lookup cache
     private readonly HashSet<string> _hashChecked = new(StringComparer.OrdinalIgnoreCase);

@@ -339,7 +339,7 @@ public partial class Scanner
         // return every record at once instead of waiting for new ones.
         BitConverter.GetBytes(0xFFFFFFFFu).CopyTo(input, 8);   // Reason mask: no filtering
         BitConverter.GetBytes(journalId).CopyTo(input, 32);
-        return UsnIoControl(vol, FsctlReadUsnJournal, input, input.Length, buf, buf.Length, out returned, IntPtr.Zero);
+        return DeviceIoControl(vol, FsctlReadUsnJournal, input, input.Length, buf, buf.Length, out returned, IntPtr.Zero);
     }
 
     // A chunk opens with the first full record's time (bytes 40–48 of the output). Used to judge
@@ -359,12 +359,12 @@ public partial class Scanner
     {
         // Access 0x80000000 is GENERIC_READ, share mode 3 is read|write and creation 3 is
         // OPEN_EXISTING. A volume handle like this is what the FSCTL journal calls need.
-        using var vol = UsnCreateFile(@"\\.\" + drive, 0x80000000u, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
+        using var vol = CreateFileW(@"\\.\" + drive, 0x80000000u, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
         if (vol.IsInvalid) { _notes.Add("The file system journal of drive " + drive + " cannot be opened."); return; }
         // Journal deletion blinds tracing on the Windows drive only — the likeliest trace targets
         bool systemDrive = drive.Equals(Path.GetPathRoot(Environment.SystemDirectory)!.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
         var qin = new byte[56];   // READ_USN_JOURNAL_DATA_V0
-        if (!UsnIoControl(vol, FsctlQueryUsnJournal, null, 0, qin, qin.Length, out _, IntPtr.Zero))
+        if (!DeviceIoControl(vol, FsctlQueryUsnJournal, null, 0, qin, qin.Length, out _, IntPtr.Zero))
         {
             int err = Marshal.GetLastWin32Error();
             // 1178 is ERROR_JOURNAL_DELETE_IN_PROGRESS and 1179 is ERROR_JOURNAL_NOT_ACTIVE; only
@@ -508,11 +508,11 @@ public partial class Scanner
             // Type 0: open by 64-bit file ID
             var fid = new FILE_ID_DESCRIPTOR { dwSize = 24, Type = 0, FileId = frn };
             // dwFlagsAndAttributes = FILE_FLAG_BACKUP_SEMANTICS (needed for folders)
-            using var h = UsnOpenFileById(st.Handle, ref fid, 128u, 7u, IntPtr.Zero, 0x02000000u);
+            using var h = OpenFileById(st.Handle, ref fid, 128u, 7u, IntPtr.Zero, 0x02000000u);
             if (!h.IsInvalid)
             {
                 var sb = new StringBuilder(1024);
-                uint l = UsnFinalPath(h, sb, (uint)sb.Capacity, 0);
+                uint l = GetFinalPathNameByHandleW(h, sb, (uint)sb.Capacity, 0);
                 // A returned length that reaches the capacity means the path didn't fit; path
                 // stays null and the journal fallback is used.
                 if (l > 0 && l < (uint)sb.Capacity) path = StripLongPrefix(sb.ToString());

@@ -129,13 +129,13 @@ namespace PcChecker
         private static string? DiskSerialIoctl(int index)
         {
             const uint IoctlStorageQueryProperty = 0x2D1400;
-            using var h = UsnCreateFile(@"\\.\PhysicalDrive" + index, 0, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            using var h = CreateFileW(@"\\.\PhysicalDrive" + index, 0, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
             if (h.IsInvalid) return null;
             // Twelve zero bytes request PropertyId 0 with QueryType 0, which asks for the standard
             // device descriptor.
             var query = new byte[12];
             var output = new byte[4096];
-            if (!HwIoControl(h, IoctlStorageQueryProperty, query, query.Length, output, output.Length,
+            if (!DeviceIoControl(h, IoctlStorageQueryProperty, query, query.Length, output, output.Length,
                 out int returned, IntPtr.Zero) || returned < 28) return null;
             // SerialNumberOffset sits at byte 24 of the descriptor, which is why at least 28 bytes
             // must come back. An offset of 0 means the device reports no serial, and that gives ""
@@ -181,14 +181,14 @@ namespace PcChecker
         {
             const uint OidPermanentAddress = 0x01010101;
             const uint IoctlNdisQueryGlobalStats = 0x00170002;
-            using var handle = UsnCreateFile(@"\\.\" + adapterId, 0, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            using var handle = CreateFileW(@"\\.\" + adapterId, 0, 3, IntPtr.Zero, 3, 0, IntPtr.Zero);
             if (handle.IsInvalid) return null;
             var code = BitConverter.GetBytes(OidPermanentAddress);
             // The permanent address is 6 bytes. ToHexString gives 12 uppercase hex digits, the
             // same form as PhysicalAddress.ToString, so the comparison with the current MAC lines
             // up.
             var output = new byte[16];
-            return HwIoControl(handle, IoctlNdisQueryGlobalStats, code, 4, output, output.Length,
+            return DeviceIoControl(handle, IoctlNdisQueryGlobalStats, code, 4, output, output.Length,
                 out int returned, IntPtr.Zero) && returned >= 6 ? Convert.ToHexString(output, 0, 6) : null;
         }
 

@@ -74,7 +74,7 @@ public partial class Scanner
                 {
                     int want = (int)Math.Min(cap, left);
                     IntPtr got;
-                    ReadProcessMemory(h, (IntPtr)(baddr + off), chunk, (IntPtr)want, out got);
+                    ReadProcessMemory(h, (IntPtr)(baddr + off), chunk, want, out got);
                     int moved = (int)Math.Min(got.ToInt64(), want);
                     if (moved <= 0) break;
 
@@ -367,7 +367,7 @@ public partial class Scanner
                 // a PE header in private memory is a manually mapped module;
                 // VMProtect/Themida section names in its header make the evidence.
                 if (mi.Type == MEM_PRIVATE
-                    && ReadProcessMemory(h, (IntPtr)baddr, hdr, (IntPtr)hdr.Length, out got)
+                    && ReadProcessMemory(h, (IntPtr)baddr, hdr, hdr.Length, out got)
                     && LooksLikePe(hdr, (int)got.ToInt64()))
                 {
                     var pe = PeSectionNames(hdr, (int)got.ToInt64());

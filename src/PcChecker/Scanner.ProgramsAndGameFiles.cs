@@ -92,7 +92,7 @@ namespace PcChecker
                         // Both compile timestamp and image size must match; the first match ends
                         // the loop so one file gives at most one fingerprint finding.
                         foreach (var (ts, soi, label, sev) in _peSigs)
-                            if ((uint)pe.TimeDateStamp == ts && (uint)pe.SizeOfImage == soi) { Add(sev, "PE fingerprint match", label, path + " (compile time and image size match a known cheat file)"); break; }
+                            if (pe.TimeDateStamp == ts && pe.SizeOfImage == soi) { Add(sev, "PE fingerprint match", label, path + " (compile time and image size match a known cheat file)"); break; }
                         var packer = pe.SectionNames.FirstOrDefault(IsPackerSection);
                         if (packer != null)
                             Add(InUserWritable(path) ? "medium" : "low", "Packelt program", name, $"{path}: protected (packed) program, typical section: {packer}, signature: {(sig == "unknown" ? "not checked" : sig)}");
