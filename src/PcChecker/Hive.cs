@@ -16,7 +16,7 @@ namespace PcChecker
         /// 4096-byte base block.
         /// </summary>
         private const int BinsStart = 4096; // 0x1000
-        private readonly byte[] _d;
+        private readonly byte[] _data;
         public int RootKey { get; }
 
         public Hive(byte[] data)
@@ -29,7 +29,7 @@ namespace PcChecker
             || data[2] != 'g' 
             || data[3] != 'f')
                 throw new InvalidDataException("Not a regf file.");
-            _d = data;
+            _data = data;
             RootKey = I32(36);
             if (Sig(RootKey) != "nk") throw new InvalidDataException("Invalid root key.");
         }
@@ -38,8 +38,8 @@ namespace PcChecker
         /// Reads past either end return 0 instead of throwing, so corrupt offsets fall through as
         /// absent cells.
         /// </summary>
-        int I32(int o) => o < 0 || o + 4 > _d.Length ? 0 : BitConverter.ToInt32(_d, o);
-        int U16(int o) => o < 0 || o + 2 > _d.Length ? 0 : BitConverter.ToUInt16(_d, o);
+        int I32(int o) => o < 0 || o + 4 > _data.Length ? 0 : BitConverter.ToInt32(_data, o);
+        int U16(int o) => o < 0 || o + 2 > _data.Length ? 0 : BitConverter.ToUInt16(_data, o);
 
         // A cell reference is the offset from the first bin, which starts at 0x1000. Zero
         // and negative references are free cells and must read as absent.
@@ -48,13 +48,13 @@ namespace PcChecker
             int p = BinsStart + off;
             // The 4 skips the cell's size field, so the returned position is the cell's payload,
             // which starts with its two-letter signature.
-            return off > 0 && p + 8 <= _d.Length ? p + 4 : -1;
+            return off > 0 && p + 8 <= _data.Length ? p + 4 : -1;
         }
 
         string Sig(int off)
         {
             int c = Cell(off);
-            return c < 0 ? "" : Encoding.ASCII.GetString(_d, c, 2);
+            return c < 0 ? "" : Encoding.ASCII.GetString(_data, c, 2);
         }
 
         public string KeyName(int nk)
@@ -64,19 +64,19 @@ namespace PcChecker
             // The name length sits at payload offset 72 and the name itself at 76. Flag 0x20 marks
             // a name stored one byte per character instead of UTF-16.
             int len = U16(c + 72);
-            if (c + 76 + len > _d.Length) return "";
+            if (c + 76 + len > _data.Length) return "";
             return (U16(c + 2) & 0x20) != 0
-                ? Encoding.Latin1.GetString(_d, c + 76, len)
-                : Encoding.Unicode.GetString(_d, c + 76, len);
+                ? Encoding.Latin1.GetString(_data, c + 76, len)
+                : Encoding.Unicode.GetString(_data, c + 76, len);
         }
 
          public DateTime? KeyTime(int nk)
         {
             int c = Cell(nk);
-            if (c < 0 || c + 12 > _d.Length) return null;
+            if (c < 0 || c + 12 > _data.Length) return null;
             // The last write time is a FILETIME at payload offset 4. Zero or negative values, and
             // values that DateTime can't represent, give null.
-            long ft = BitConverter.ToInt64(_d, c + 4);
+            long ft = BitConverter.ToInt64(_data, c + 4);
             if (ft <= 0) return null;
             try { return DateTime.FromFileTimeUtc(ft).ToLocalTime(); }
             catch { return null; }
@@ -98,18 +98,18 @@ namespace PcChecker
             // The depth cap bounds the recursion if "ri" index lists refer back to each other in a
             // corrupt file.
             if (c < 0 || depth > 4) return;
-            string s = Encoding.ASCII.GetString(_d, c, 2);
+            string s = Encoding.ASCII.GetString(_data, c, 2);
             int n = U16(c + 2);
             // "lf" and "lh" entries are 8 bytes, a key reference followed by a hash, while "li"
             // entries are only the 4-byte reference. "ri" entries point to further lists.
             if (s == "lf" || s == "lh")
-                for (int i = 0; i < n && c + 4 + i * 8 + 4 <= _d.Length; i++)
+                for (int i = 0; i < n && c + 4 + i * 8 + 4 <= _data.Length; i++)
                     output.Add(I32(c + 4 + i * 8));
             else if (s == "li")
-                for (int i = 0; i < n && c + 4 + i * 4 + 4 <= _d.Length; i++)
+                for (int i = 0; i < n && c + 4 + i * 4 + 4 <= _data.Length; i++)
                     output.Add(I32(c + 4 + i * 4));
             else if (s == "ri")
-                for (int i = 0; i < n && c + 4 + i * 4 + 4 <= _d.Length; i++)
+                for (int i = 0; i < n && c + 4 + i * 4 + 4 <= _data.Length; i++)
                     CollectList(I32(c + 4 + i * 4), output, depth + 1);
         }
 
@@ -144,17 +144,17 @@ namespace PcChecker
             int count = I32(c + 36);
             int list = Cell(I32(c + 40));
             if (list < 0 || count <= 0 || count > 4096) return null;
-            for (int i = 0; i < count && list + i * 4 + 4 <= _d.Length; i++)
+            for (int i = 0; i < count && list + i * 4 + 4 <= _data.Length; i++)
             {
                 int vk = Cell(I32(list + i * 4));
-                if (vk < 0 || vk + 20 > _d.Length || _d[vk] != 'v' || _d[vk + 1] != 'k') continue;
+                if (vk < 0 || vk + 20 > _data.Length || _data[vk] != 'v' || _data[vk + 1] != 'k') continue;
                 int nameLen = U16(vk + 2);
-                if (vk + 20 + nameLen > _d.Length) continue;
+                if (vk + 20 + nameLen > _data.Length) continue;
                 // Bit 0 of the value flags marks a name stored one byte per character.
                 bool comp = (U16(vk + 16) & 1) != 0;
                 string vname = comp
-                    ? Encoding.Latin1.GetString(_d, vk + 20, nameLen)
-                    : Encoding.Unicode.GetString(_d, vk + 20, nameLen);
+                    ? Encoding.Latin1.GetString(_data, vk + 20, nameLen)
+                    : Encoding.Unicode.GetString(_data, vk + 20, nameLen);
                 if (vname.Equals(name, StringComparison.OrdinalIgnoreCase))
                     return ReadData(vk);
             }
@@ -163,7 +163,7 @@ namespace PcChecker
 
         object? ReadData(int v)
         {
-            uint len = BitConverter.ToUInt32(_d, v + 4);
+            uint len = BitConverter.ToUInt32(_data, v + 4);
             int type = I32(v + 12);
             byte[] data;
             // With the high bit of the length set, up to four bytes of data are stored inline in
@@ -171,7 +171,7 @@ namespace PcChecker
             if ((len & 0x80000000) != 0)
             {
                 int n = (int)Math.Min(len & 0x7FFFFFFF, 4);
-                data= _d.AsSpan(v + 8, n).ToArray();
+                data = _data.AsSpan(v + 8, n).ToArray();
             }
             else
             {
@@ -179,8 +179,8 @@ namespace PcChecker
                 // as null.
                 if (len > 16344) return null;
                 int cell = Cell(I32(v + 8));
-                if (cell < 0 || cell + len > _d.Length) return null;
-                data = _d.AsSpan(cell, (int)len).ToArray();
+                if (cell < 0 || cell + len > _data.Length) return null;
+                data = _data.AsSpan(cell, (int)len).ToArray();
             }
             // Types 1 and 2 decode as UTF-16 strings without trailing NULs, 4 as a 32-bit unsigned
             // number and 11 as a 64-bit number. Anything else, or data too short for its type,
