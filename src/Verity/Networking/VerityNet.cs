@@ -106,7 +106,7 @@ namespace Verity.Networking
             _lastHandshakeAttempt = -100f;
             // The host is marked acceptable immediately. A client starts as unanswered, which
             // IsVersionAcceptable treats as allowed.
-            LocalVersionOk = isHost ? (bool?)true : null;
+            LocalVersionOk = isHost ? true : null;
             if (!isHost)
             {
                 // The lobby may be reached before this send can succeed. IsVersionAcceptable keeps

@@ -1,5 +1,4 @@
 using System.Collections;
-using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 using Verity.Entity;
@@ -42,7 +41,7 @@ namespace Verity.Patches
                 {
                     anchor = ShipLocator.FindBestAnchor(
                         out string sourceDescription,
-                        out List<string> diagnostics);
+                        out _);
 
                     if (anchor == null)
                     {

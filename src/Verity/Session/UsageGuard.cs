@@ -35,9 +35,8 @@ namespace Verity.Session
         {
             PlayerControllerB controller = FindController(clientId);
             if (controller == null) return false;
-            bool? inShip;
             // The room bounds result is not needed here; only the overall verdict is used.
-            return IsInsideShip(controller, out inShip);
+            return IsInsideShip(controller, out _);
         }
 
         /// <summary>
