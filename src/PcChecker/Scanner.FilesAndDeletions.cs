@@ -181,7 +181,7 @@ public partial class Scanner
         try
         {
             // One reused buffer instead of a fresh allocation per file
-            _fileBuf ??= new byte[4 * 1024 * 1024 + 512];
+            _fileBuf ??= new byte[ContentChunk + ContentOverlap];
             // Full share mode, so files held open by services (swap folder, Prefetch…) can be read too
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete,
                 65536, FileOptions.SequentialScan);

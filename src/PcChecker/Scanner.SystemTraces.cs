@@ -127,7 +127,7 @@ public partial class Scanner
 
         try
         {
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Prefetch");
+            var dir = Path.Combine(WindowsDir, "Prefetch");
             var files = Directory.GetFiles(dir, "*.pf");
             // TickCount64 is milliseconds since boot, so dividing by 60000 gives minutes of
             // uptime.
