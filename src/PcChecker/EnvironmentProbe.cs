@@ -67,8 +67,7 @@ namespace PcChecker
                 using var rsp = await http.SendAsync(req,
                     HttpCompletionOption.ResponseHeadersRead, cts.Token);
                 var t1 = DateTimeOffset.UtcNow;
-                var dates = rsp.Headers.Date;
-                if (dates is not { } server)
+                if (rsp.Headers.Date is not { } server)
                     return null;
                 // The request midpoint stands in for when the server stamped the header. For
                 // example, t0 = 10.0 s and t1 = 10.4 s give a midpoint of 10.2 s.
@@ -97,7 +96,7 @@ namespace PcChecker
                 var asks = TimeUrls.Select(u => OffsetFromAsync(http, u)).ToArray();
                 // The wait is capped at five seconds. Tasks still running afterwards are ignored,
                 // and only requests that finished with a Date header count.
-                Task.WaitAll(asks.Cast<Task>().ToArray(), 5000);
+                Task.WaitAll(asks, 5000);
                 foreach (var a in asks)
                     if (a.IsCompletedSuccessfully && a.Result is { } v)
                         samples.Add(v);

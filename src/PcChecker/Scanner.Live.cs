@@ -73,8 +73,7 @@ public partial class Scanner
                 while (left > 0)
                 {
                     int want = (int)Math.Min(cap, left);
-                    IntPtr got;
-                    ReadProcessMemory(h, (IntPtr)(baddr + off), chunk, want, out got);
+                    ReadProcessMemory(h, (IntPtr)(baddr + off), chunk, want, out IntPtr got);
                     int moved = (int)Math.Min(got.ToInt64(), want);
                     if (moved <= 0) break;
 
@@ -116,7 +115,7 @@ public partial class Scanner
                         // Counts are per chunk, not per occurrence, and a match in the overlap
                         // band can be counted in two chunks.
                         if (scan.Hits.TryGetValue(p.Name, out var prev))
-                            scan.Hits[p.Name] = (prev.Item1, prev.Count + 1, prev.Ctx);
+                            scan.Hits[p.Name] = (prev.Pattern, prev.Count + 1, prev.Ctx);
                         else
                             scan.Hits[p.Name] = (p, 1, Snippet(span, idx, wide));
                     }

@@ -49,7 +49,7 @@ namespace PcChecker
             var name = a.Name; var path = a.Path;
             bool present = false; string sig = "unknown"; string signer = null; long? size = null;
             // With no recorded runs the current time stands in as the last run time.
-            var lastRun = a.Runs.Count > 0 ? a.Runs.Max(r => r.Item1) : DateTime.Now;
+            var lastRun = a.Runs.Count > 0 ? a.Runs.Max(r => r.ts) : DateTime.Now;
 
             if (path != null)
             {
@@ -138,12 +138,12 @@ namespace PcChecker
                     Add(inBin ? "high" : (loc == "removable" ? "medium" : "low"), "Suspicious launch location", name, $"{path}: {(sig == "none" ? "unsigned" : "invalidly signed")} program ran {nice} (last run: {TimeText(lastRun)}).");
             }
             // Executed program list (max 8 most recent)
-            foreach (var rt in a.Runs.OrderByDescending(x => x.Item1).Take(8))
+            foreach (var rt in a.Runs.OrderByDescending(x => x.ts).Take(8))
             {
                 // The execution list is capped at 1500 entries overall, and each program adds at
                 // most its 8 most recent runs.
                 if (_executions.Count >= 1500) break;
-                _executions.Add(new ExecEntry(name, path, TimeText(rt.Item1), rt.Item2, sig, signer, present, size));
+                _executions.Add(new ExecEntry(name, path, TimeText(rt.ts), rt.vol, sig, signer, present, size));
             }
         }
 

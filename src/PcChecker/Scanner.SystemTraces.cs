@@ -647,7 +647,7 @@ public partial class Scanner
         if (_domains.Count == 0) return;
         try
         {
-            var dns = RunCapture("ipconfig.exe", "/displaydns", 20).Item1;
+            var dns = RunCapture("ipconfig.exe", "/displaydns", 20).Output;
             var seen = new HashSet<string>();
             // Picks host-like tokens ending in a dot and at least two letters; each distinct name
             // is checked once and reported for the first matching domain.
