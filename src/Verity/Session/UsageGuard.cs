@@ -47,8 +47,7 @@ namespace Verity.Session
         {
             PlayerControllerB c = GameNetworkManager.Instance?.localPlayerController;
             if (c == null) return "local player controller not found yet (are you in a lobby?)";
-            bool? inBounds;
-            bool inShip = IsInsideShip(c, out inBounds);
+            bool inShip = IsInsideShip(c, out bool? inBounds);
             return $"isInElevator={c.isInElevator}, isInHangarShipRoom={c.isInHangarShipRoom}, "
                    + $"isInsideFactory={c.isInsideFactory}, inside ship-room bounds={(inBounds.HasValue ? inBounds.Value.ToString() : "unknown")}, "
                    + $"position={c.transform.position} => counts as INSIDE THE SHIP: {inShip}";
