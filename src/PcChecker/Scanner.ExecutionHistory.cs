@@ -62,7 +62,7 @@ public partial class Scanner
     }
 
     // ---------------------------------------------------------
-    //  PE + PE tömörítések + ban evasion eszköz
+    //  PE + PE packers + ban evasion tools
     // ---------------------------------------------------------
     static PeInfo? ReadPe(string path)
     {
@@ -100,9 +100,9 @@ public partial class Scanner
         || n.StartsWith(".enigma") || n == "upx0" || n == "upx1" || n.StartsWith(".mpress") || n.StartsWith(".aspack");
 
     // ---------------------------------------------------------
-    //  Prefetch: dekompresszió + parsing
+    //  Prefetch: decompression + parsing
     // ---------------------------------------------------------
-    /// Tömörített "MAM\x04" fejléces prefetch: LZ Xpress Huffman (Win8-tól, RtlDecompressBufferEx).
+    /// Compressed prefetch with a "MAM\x04" header: LZ Xpress Huffman (Windows 8 and later, RtlDecompressBufferEx).
     static byte[]? DecompressMam(byte[] raw)
     {
         if (raw.Length < 8 || raw[0] != 'M' || raw[1] != 'A' || raw[2] != 'M') return null;
@@ -352,7 +352,7 @@ public partial class Scanner
     // ---------------------------------------------------------
     static string TimeText(DateTime t) => t.ToString("yyyy-MM-dd HH:mm:ss");
 
-    /// $Recycle.Bin kukáinformáció (v1, v2): eredeti elérési út + törlési időbélyeg.
+    /// $Recycle.Bin info record (v1, v2): original path + deletion timestamp.
     static (string path, DateTime? when, long size)? ParseRecycleInfo(byte[] b)
     {
         if (b.Length < 28) return null;

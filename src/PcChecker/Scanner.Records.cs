@@ -14,7 +14,7 @@ public partial class Scanner
     private record DeviceRec(string Id, string Name, DateTime? Arrival, DateTime? Removal);
     private record KwHit(string Name, string Severity);
 
-    // Scan-Schritt mit Gruppe und Gewichtung fuer die Fortschrittsanzeige.
+    // A scan step with its group and weight for the progress display.
     private sealed record Stage(int Group, int Weight, string Label, string Name, Action Act);
 
     private sealed class UsnVolume
@@ -40,6 +40,6 @@ public partial class Scanner
     private sealed record PrefetchRec(string ExeName, List<DateTime> RunTimes, string? Path);
     private sealed class ProgramAgg { public string Name = ""; public string? Path; public List<(DateTime ts, string vol)> Runs = new(); }
 
-    // RPF-Archiv-Index: Name, Offset/CompSize/Size, Enc-Marker
+    // RPF archive index entry: name, offset/compressed size/size, encryption marker
     private sealed record RpfEntry(string Name, bool IsDir, bool Resource, long Offset, int CompSize, int Size, uint Enc);
 }

@@ -19,7 +19,7 @@ public partial class Scanner
     {
         foreach (var sid in UserSids())
         {
-            // 1. MuiCache - minden program, amit a felhasználó futtatott
+            // 1. MuiCache - every program the user has run
             Try(() =>
             {
                 using var mk = Registry.Users.OpenSubKey(
@@ -27,7 +27,7 @@ public partial class Scanner
                 ScanValues(mk, "MuiCache", null, true);
             });
 
-            // 2. UserAssist - Explorer-ben indított programok (ROT13 nevek)
+            // 2. UserAssist - programs started from Explorer (ROT13 names)
             Try(() =>
             {
                 using var ua = Registry.Users.OpenSubKey(
@@ -51,7 +51,7 @@ public partial class Scanner
                 }
             });
 
-            // 3. Compatibility Assistant Store per felhasználó
+            // 3. Compatibility Assistant Store per user
             Try(() =>
             {
                 using var ac = Registry.Users.OpenSubKey(
@@ -77,7 +77,7 @@ public partial class Scanner
 
     // --- ShimCache ---
 
-    // szerializált cache-ek: utf-16 útvonalak keresése páros és páratlan eltolással
+    // serialized caches: UTF-16 paths searched at even and odd offsets
     private void ScanBlobPaths(byte[] blob, string category)
     {
         // Paths in the blob may start at either byte parity, so both alignments are decoded; a
@@ -113,7 +113,7 @@ public partial class Scanner
         ScanBlobPaths(data, "Forensic trace (Amcache)");
     }
 
-    // --- Prefetch: a korábban futtatott programokról tanúskodik ---
+    // --- Prefetch: evidence of programs run earlier ---
 
     private void Prefetch()
     {
@@ -132,7 +132,7 @@ public partial class Scanner
             // TickCount64 is milliseconds since boot, so dividing by 60000 gives minutes of
             // uptime.
             double upMin = Environment.TickCount64 / 60000.0;
-            // Háttér: ha kevés van a mappában -> tudatos mappatakarítás
+            // Background: few files in the folder -> deliberate folder cleanup
             if (files.Length < 20 && upMin > 10)
                 Add(files.Length == 0 ? "high" : "medium", "Anti-forensic",
                     $"The Prefetch folder is (almost) empty",
@@ -161,7 +161,7 @@ public partial class Scanner
         // The case-insensitive set removes directories found through more than one route, such as
         // the per-user scan and the current profile.
         var dirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // az alapértelmezett telepítése minden felhasználóra kiterjedve
+        // the default install location, for every user
         Try(() =>
         {
             foreach (var u in Directory.EnumerateDirectories(Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "Users")))
@@ -176,7 +176,7 @@ public partial class Scanner
                                      "FiveM", "FiveM.app");
             if (Directory.Exists(local)) dirs.Add(local);
         });
-        // a futó FiveM mappája
+        // the folder of the running FiveM
         foreach (var p in Process.GetProcesses())
         {
             try
@@ -205,7 +205,7 @@ public partial class Scanner
         {
             // plugins: .asi / .dll
             Try(() => ScanFiveMRoot(root));
-            // CitizenFX.ini: az IVPath a GTA V mappája
+            // CitizenFX.ini: IVPath is the GTA V folder
             Try(() =>
             {
                 var ini = Path.Combine(root, "CitizenFX.ini");
@@ -224,7 +224,7 @@ public partial class Scanner
             });
         }
 
-        // GTA V: a Rockstar Games registry-bejegyzései
+        // GTA V: the Rockstar Games registry entries
         Try(() =>
         {
             foreach (var key in new[] { @"SOFTWARE\WOW6432Node\Rockstar Games\Grand Theft Auto V",
@@ -298,7 +298,7 @@ public partial class Scanner
             // A name hit is reported once and the weaker structural checks are skipped for that
             // file.
             if (hit != null) { AddFile(hit.Severity, "GTA V folder", hit.Name, f, f); continue; }
-            // csak a játék gyökérmappájában lévő proxy DLL-ek számítanak
+            // only proxy DLLs in the game's root folder count
             bool inRoot = string.Equals(Path.GetDirectoryName(f), gta.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
             if (ext.Equals(".asi", StringComparison.OrdinalIgnoreCase))
                 AddFile("medium", "GTA V folder", "ASI plugin in the game folder", f, f);
@@ -315,7 +315,7 @@ public partial class Scanner
 
     // --- Windows Defender ---
 
-    // "C:\", "C:\Users", "C:\ProgramData" vagy egy felhasználói mappa: túl széles kizárás
+    // "C:\", "C:\Users", "C:\ProgramData" or a user folder: too broad an exclusion
     private static bool IsBroadExclusion(string path)
     {
         var p = path.Trim().TrimEnd('\\');
@@ -384,7 +384,7 @@ public partial class Scanner
             _notes.Add("The Windows Defender exclusion list is empty (or Tamper Protection hides the entries).");
     }
 
-    // --- hosts-fájl ---
+    // --- hosts file ---
 
     private void HostsFile()
     {
@@ -422,7 +422,7 @@ public partial class Scanner
         catch { _notes.Add("The hosts file cannot be read."); }
     }
 
-    // --- Kernel-szintű code integrity ---
+    // --- kernel-level code integrity ---
     private void CodeIntegrity()
     {
         // The structure's Length must be set to its own size before the call.
@@ -441,7 +441,7 @@ public partial class Scanner
             Add("medium", "Anti-forensic", "Kernel debug mode", "The system runs in debug mode.");
     }
 
-    // --- USB-eszközök előzményei (Enum\USB) ---
+    // --- USB device history (Enum\USB) ---
 
     private void UsbDevices()
     {
@@ -480,7 +480,7 @@ public partial class Scanner
         catch { _notes.Add("USB device history cannot be read."); }
     }
 
-    // USN_REASON_* bitek olvasható formában
+    // USN_REASON_* bits in readable form
     private static string UsnReason(uint r)
     {
         var parts = new List<string>();
@@ -492,11 +492,11 @@ public partial class Scanner
         return parts.Count == 0 ? "modify" : string.Join(", ", parts);
     }
 
-    // --- USN-napló: törölt és átnevezett fájlok nyomai ---
+    // --- USN journal: traces of deleted and renamed files ---
 
     /// <summary>
-    /// Soronként olvassa az fsutil csv-kimenetét. <paramref name="startArg"/> üres = a napló eleje.
-    /// Időkorlátnál leállítja a folyamatot. Visszatérési érték: a beolvasott sorok száma.
+    /// Reads fsutil's CSV output line by line. An empty <paramref name="startArg"/> means the start of the journal.
+    /// Stops the process at the time limit. Returns the number of lines read.
     /// </summary>
     private long ReadUsnJournal(string drive, string startArg, HashSet<string> seen, Stopwatch sw)
     {
@@ -577,7 +577,7 @@ public partial class Scanner
             // Deep mode leaves startArg empty, which reads the journal from its beginning.
             if (!_deep)
             {
-                // gyors mód: csak a napló utolsó ~192 MB-ja
+                // fast mode: only the last ~192 MB of the journal
                 try
                 {
                     // Takes the hexadecimal numbers from the queryjournal output in order; index 1
@@ -664,7 +664,7 @@ public partial class Scanner
         catch { _notes.Add("The DNS cache cannot be read."); }
     }
 
-    // --- szóhatáros bájtminta-keresés (ascii és utf-16) ---
+    // --- word-boundary byte pattern search (ASCII and UTF-16) ---
 
     private static bool IsWordByte(byte b)
         => (b >= '0' && b <= '9') || (b >= 'a' && b <= 'z');
