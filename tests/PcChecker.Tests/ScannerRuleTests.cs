@@ -61,6 +61,14 @@ public class ScannerRuleTests
         Assert.Equal(new[] { "Mod Menu", "Inject" }, paths.Select(p => Hit(Call(s, "PathHit", p))!.Value.Item1));
     }
 
+    [Fact]
+    public void MemoryPatternsCarryTheAsciiBytesAsAsciiAndTheUtf16BytesAsWide()
+    {
+        var pattern = ((System.Collections.IEnumerable)Call(new Scanner(List), "BuildPatterns", List.Keywords, Array.Empty<KeywordEntry>(), false, false)!).Cast<object>().First();
+        Assert.Equal(Encoding.ASCII.GetBytes("Mod Menu"), (byte[])pattern.GetType().GetProperty("Ascii")!.GetValue(pattern)!);
+        Assert.Equal(Encoding.Unicode.GetBytes("Mod Menu"), (byte[])pattern.GetType().GetProperty("Wide")!.GetValue(pattern)!);
+    }
+
     private static List<Finding> Findings(Scanner s) =>
         (List<Finding>)typeof(Scanner).GetField("_findings", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(s)!;
 
