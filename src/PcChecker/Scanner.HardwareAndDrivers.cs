@@ -582,7 +582,7 @@ namespace PcChecker
                 // Blocklist terms therefore take precedence over memory strings, which take
                 // precedence over domains.
                 if (seen.Add(value))
-                    p.Add(new LivePattern(value, severity, Encoding.ASCII.GetBytes(value), Encoding.Unicode.GetBytes(value)));
+                    p.Add(new LivePattern(value, severity, Encoding.ASCII.GetBytes(value.ToLowerInvariant()), Encoding.Unicode.GetBytes(value.ToLowerInvariant())));
             }
             // Terms come from the blocklist; the built-in defaults are the fallback when it has none.
             var terms = (custom != null && custom.Any()) ? custom : defaults;

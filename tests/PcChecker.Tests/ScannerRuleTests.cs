@@ -65,8 +65,8 @@ public class ScannerRuleTests
     public void MemoryPatternsCarryTheAsciiBytesAsAsciiAndTheUtf16BytesAsWide()
     {
         var pattern = ((System.Collections.IEnumerable)Call(new Scanner(List), "BuildPatterns", List.Keywords, Array.Empty<KeywordEntry>(), false, false)!).Cast<object>().First();
-        Assert.Equal(Encoding.ASCII.GetBytes("Mod Menu"), (byte[])pattern.GetType().GetProperty("Ascii")!.GetValue(pattern)!);
-        Assert.Equal(Encoding.Unicode.GetBytes("Mod Menu"), (byte[])pattern.GetType().GetProperty("Wide")!.GetValue(pattern)!);
+        Assert.Equal(Encoding.ASCII.GetBytes("mod menu"), (byte[])pattern.GetType().GetProperty("Ascii")!.GetValue(pattern)!);
+        Assert.Equal(Encoding.Unicode.GetBytes("mod menu"), (byte[])pattern.GetType().GetProperty("Wide")!.GetValue(pattern)!);
     }
 
     private static List<Finding> Findings(Scanner s) =>
