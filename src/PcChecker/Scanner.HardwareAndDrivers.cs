@@ -581,8 +581,9 @@ namespace PcChecker
                 // Values are de-duplicated case-insensitively and the first severity wins.
                 // Blocklist terms therefore take precedence over memory strings, which take
                 // precedence over domains.
-                if (seen.Add(value))
-                    p.Add(new LivePattern(value, severity, Encoding.ASCII.GetBytes(value.ToLowerInvariant()), Encoding.Unicode.GetBytes(value.ToLowerInvariant())));
+                if (!seen.Add(value)) return;
+                var low = value.ToLowerInvariant();
+                p.Add(new LivePattern(value, severity, Encoding.ASCII.GetBytes(low), Encoding.Unicode.GetBytes(low)));
             }
             // Terms come from the blocklist; the built-in defaults are the fallback when it has none.
             var terms = (custom != null && custom.Any()) ? custom : defaults;
