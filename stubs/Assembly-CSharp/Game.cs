@@ -99,6 +99,10 @@ namespace GameNetcodeStuff
         {
             Console.WriteLine($"[Game] {playerUsername} died ({causeOfDeath}).");
         }
+
+        /// <summary>Runs on the server: the player at this index of the round's players dies.</summary>
+        public void KillPlayerServerRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, CauseOfDeath causeOfDeath, int deathAnimation) =>
+            StartOfRound.Instance.allPlayerScripts[playerId].KillPlayer(bodyVelocity, spawnBody, causeOfDeath, deathAnimation);
     }
 }
 

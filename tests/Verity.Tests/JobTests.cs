@@ -123,10 +123,24 @@ namespace Verity.Tests
         public void AKillWorksOncePerConversation()
         {
             OllamaPipelineHostReset();
-            Assert.Contains("[Game] Player died (Unknown).", Game.Think("Sorry. [[KILL: player]]", "[TTS-Company]"));
-            string second = Game.Think("Again. [[KILL: Player]]", "[TTS-Company]");
-            Assert.Contains("attempted a second kill", second);
-            Assert.DoesNotContain("died", second);
+            // The target stands second among the round's players, so the kill must name its index.
+            PlayerControllerB bystander = new GameObject("Bystander").AddComponent<PlayerControllerB>();
+            bystander.playerUsername = "Bystander";
+            StartOfRound.Instance.allPlayerScripts = new[] { bystander, Player };
+            try
+            {
+                string first = Game.Think("Sorry. [[KILL: player]]", "[TTS-Company]");
+                Assert.Contains("[Game] Player died (Unknown).", first);
+                Assert.DoesNotContain("Bystander died", first);
+                string second = Game.Think("Again. [[KILL: Player]]", "[TTS-Company]");
+                Assert.Contains("attempted a second kill", second);
+                Assert.DoesNotContain("died", second);
+            }
+            finally
+            {
+                StartOfRound.Instance.allPlayerScripts = new[] { Player };
+                Object.Destroy(bystander.gameObject);
+            }
         }
 
         private static void OllamaPipelineHostReset() =>
