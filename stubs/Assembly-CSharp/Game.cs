@@ -1,7 +1,6 @@
 // Stand-in for the game Lethal Company, which can't be had here: only the types and members Verity
 // uses, and ShipLevel.Load, which builds the ship level as the game does when a lobby opens.
 using System;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;

@@ -7,7 +7,6 @@ using BepInEx;
 using OllamaStandIn;
 using Unity.Netcode;
 using UnityEngine;
-using Verity;
 using Verity.Audio;
 using Verity.Networking;
 using Verity.Ollama;

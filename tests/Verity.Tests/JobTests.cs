@@ -1,4 +1,3 @@
-using System.Linq;
 using GameNetcodeStuff;
 using LethalConfig;
 using LethalNetworkAPI;

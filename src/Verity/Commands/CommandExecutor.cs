@@ -2,7 +2,6 @@ using GameNetcodeStuff;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using Unity.Netcode;
 using UnityEngine;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 using Verity.Audio;

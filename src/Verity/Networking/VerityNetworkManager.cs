@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Reflection;
 using GameNetcodeStuff;
 using Unity.Netcode;

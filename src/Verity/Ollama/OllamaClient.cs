@@ -6,12 +6,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using Verity.Commands;
 using Verity.Config;
-using Verity.Entity;
-using Verity.Networking;
-using Verity.Session;
-using Verity.Voice;
 
 namespace Verity.Ollama
 {

@@ -2,7 +2,6 @@ using System.Collections;
 using HarmonyLib;
 using UnityEngine;
 using Verity.Entity;
-using Verity.Session;
 
 namespace Verity.Patches
 {
