@@ -1,14 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Management;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Threading.Tasks;
-using Microsoft.Win32;
 using System.IO;
-using System.Net.NetworkInformation;
-using System.Security.Principal;
-using System.Text.Json.Serialization;
 
 namespace PcChecker
 {

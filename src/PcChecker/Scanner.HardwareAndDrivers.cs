@@ -1,22 +1,10 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
 using System.IO;
-using System.IO.Compression;
-using System.IO.Pipes;
 using System.Management;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Linq;
 using Microsoft.Win32;
-using Microsoft.Win32.SafeHandles;
 
 namespace PcChecker
 {

@@ -1,13 +1,5 @@
-using System.Collections.Concurrent;
 using System.IO;
-using System.Management;
-using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.RegularExpressions;
-using Microsoft.Win32;
 
 namespace PcChecker;
 

@@ -1,7 +1,3 @@
-using System.Buffers;
-using System.IO;
-using System.Management;
-using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 
 namespace PcChecker;

@@ -1,15 +1,9 @@
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
-using System.Net;
-using System.Security.Cryptography;
-using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 using System.Diagnostics.Eventing.Reader;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
 
 namespace PcChecker;
 

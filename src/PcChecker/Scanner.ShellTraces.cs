@@ -1,13 +1,6 @@
-using System.Collections;
-using System.Collections.Concurrent;
 using System.IO;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Principal;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows;
 
 namespace PcChecker;
 

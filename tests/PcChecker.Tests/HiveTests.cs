@@ -1,5 +1,4 @@
 using System.Text;
-using PcChecker;
 using Xunit;
 
 namespace PcChecker.Tests;

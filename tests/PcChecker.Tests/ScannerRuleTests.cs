@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Text;
-using PcChecker;
 using Xunit;
 
 namespace PcChecker.Tests;
