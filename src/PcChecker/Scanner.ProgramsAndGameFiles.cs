@@ -100,8 +100,8 @@ namespace PcChecker
                                 // A size match alone keeps the entry's severity; it is raised to
                                 // high only when a non-empty hint also appears in the name or in
                                 // the lower-cased version metadata.
-                                bool two = hint.Length > 0 && (name.Contains(hint, StringComparison.OrdinalIgnoreCase) || meta.Contains(hint));
-                                Add(two ? "high" : sev, "File size match", label, $"{path}: the file size ({size} bytes) exactly matches a known cheat loader" + (two ? ", and the name/metadata also points to it" : " (not evidence by itself)"));
+                                bool hintMatches = hint.Length > 0 && (name.Contains(hint, StringComparison.OrdinalIgnoreCase) || meta.Contains(hint));
+                                Add(hintMatches ? "high" : sev, "File size match", label, $"{path}: the file size ({size} bytes) exactly matches a known cheat loader" + (hintMatches ? ", and the name/metadata also points to it" : " (not evidence by itself)"));
                                 break;
                             }
                     }
@@ -263,11 +263,11 @@ namespace PcChecker
                 bool res = (w0 & RpfResourceFlag) != 0;
                 // Bytes 2..4 form a 24-bit little-endian value, bytes 5..7 another; the second
                 // counts 512-byte blocks, so for example 3 blocks gives an offset of 1536.
-                int p0 = toc[o + 2] | (toc[o + 3] << 8) | (toc[o + 4] << 16);
+                int compSize = toc[o + 2] | (toc[o + 3] << 8) | (toc[o + 4] << 16);
                 // For resource entries the top bit of this 24-bit field carries other data and is
                 // masked off; plain entries use all 24 bits.
-                long p1 = (toc[o + 5] | (toc[o + 6] << 8) | (toc[o + 7] << 16)) & (res ? 0x7FFFFF : 0xFFFFFF); // channel/flags up top, block count below
-                list.Add(new RpfEntry(nm, false, res, p1 * 512L, p0, res ? p0 : BitConverter.ToInt32(toc, o + 8), res ? 0 : BitConverter.ToUInt32(toc, o + 12)));
+                long blockOffset = (toc[o + 5] | (toc[o + 6] << 8) | (toc[o + 7] << 16)) & (res ? 0x7FFFFF : 0xFFFFFF); // channel/flags up top, block count below
+                list.Add(new RpfEntry(nm, false, res, blockOffset * 512L, compSize, res ? compSize : BitConverter.ToInt32(toc, o + 8), res ? 0 : BitConverter.ToUInt32(toc, o + 12)));
             }
             return list;
         }
